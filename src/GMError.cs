@@ -1,0 +1,72 @@
+using System;
+
+namespace DaldaLio
+{
+    /// <summary>
+    /// Error state shared by the modules. Code 0 with "Success" means no error, and negative codes
+    /// mark failures.
+    /// </summary>
+    class GMError
+    {
+        string errorString;
+        int errorCode;
+        string errorExtString;
+
+        // error string
+        public String Error
+        {
+            get { return errorString; }
+            set {  errorString = value;  }
+        }
+
+        // integer error code
+        public int Code
+        {
+            get { return errorCode; }
+            set { errorCode = value; }
+        }
+
+        // extended error string that is sometimes generated
+        // by the Google API
+        public string ExtendedError
+        {
+            get { return errorExtString; }
+            set { errorExtString = value; }
+        }
+
+        /// <summary>
+        /// Starts in the same no-error state that ClearError restores.
+        /// </summary>
+        public GMError()
+        {
+            errorString = "Success";
+            errorCode = 0;
+            errorExtString = "";
+        }
+
+        public void ClearError()
+        {
+            errorString = "Success";
+            errorCode = 0;
+            errorExtString = "";
+        }
+
+        public void SetError(string msg, int code, string ext)
+        {
+            errorString = msg;
+            errorCode = code;
+            errorExtString = ext;
+        }
+
+        /// <summary>
+        /// Copies the three fields by value. Later changes to the source object do not reach this
+        /// one.
+        /// </summary>
+        public void SetError(GMError error)
+        {
+            errorString = error.Error;
+            errorCode = error.Code;
+            errorExtString = error.ExtendedError;
+        }
+    }
+}
