@@ -24,6 +24,7 @@ using MimeKit;
 using User = Google.Apis.Admin.Directory.directory_v1.Data.User;
 using Label = Google.Apis.Gmail.v1.Data.Label;
 using File = Google.Apis.Drive.v3.Data.File;
+using Event = Google.Apis.Calendar.v3.Data.Event;
 
 namespace DaldaLio {
     /// <summary>
@@ -313,6 +314,12 @@ namespace DaldaLio {
                     lastError.SetError("System not authenticated. Please authenticate with Google before proceeding.", -16001, "");
                     return bRet;
                 }
+                var service = new DirectoryService(new BaseClientService.Initializer() {
+                    HttpClientInitializer = authHandler.Credentials,
+                    ApplicationName = AppName
+                });
+                m_objCurrentAccount = service.Users.Get(acctId).Execute();
+                bRet = true;
             } catch (Exception e) {
                 lastError.SetError("Exception: " + e.Message, -400, "OpenAccount");
                 bRet = false;
@@ -748,6 +755,7 @@ namespace DaldaLio {
                         }
                         else {
                             m_objCurrentFolder = calHandler.GetCurrentFolder();
+                            m_bOpenedCalendar = true;
                         }
                         break;
                     case "contact":

@@ -71,12 +71,12 @@ namespace DaldaLio
             ExtractClientSecret();
 
             string secretPath = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\PCINC\GMANIPULATOR\DaldaLio", "auth.json");
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PCINC", "GMANIPULATOR", "DaldaLio"), "auth.json");
 
             using (var stream = new FileStream(secretPath, FileMode.Open, FileAccess.Read))
             {
                 string credPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                credPath = Path.Combine(credPath + @"\PCINC\GMANIPULATOR\DaldaLio\.credentials", "quickstart.json");
+                credPath = Path.Combine(credPath, "PCINC", "GMANIPULATOR", "DaldaLio", ".credentials", "quickstart.json");
 
                 UserCredential tmpCred = null;
                 bool threadDone = false;
@@ -156,7 +156,7 @@ namespace DaldaLio
             string saveFilePath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             // The token file lives inside the folder named quickstart.json, as created by
             // FileDataStore.
-            saveFilePath = Path.Combine(saveFilePath.ToString() + @"\PCINC\GMANIPULATOR\DaldaLio\.credentials\quickstart.json", 
+            saveFilePath = Path.Combine(saveFilePath.ToString(), "PCINC", "GMANIPULATOR", "DaldaLio", ".credentials", "quickstart.json",
                                         "Google.Apis.Auth.OAuth2.Responses.TokenResponse-user");
 
             if (!File.Exists(saveFilePath) && !Directory.Exists(saveFilePath))
@@ -219,7 +219,7 @@ namespace DaldaLio
             }
 
             string credPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
-            credPath = Path.Combine(credPath + @"\PCINC\GMANIPULATOR\DaldaLio\.credentials", "quickstart.json");
+            credPath = Path.Combine(credPath, "PCINC", "GMANIPULATOR", "DaldaLio", ".credentials", "quickstart.json");
 
             if (!Directory.Exists(credPath))
             {
@@ -238,7 +238,7 @@ namespace DaldaLio
             ExtractClientSecret();
 
             string secretPath = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\PCINC\GMANIPULATOR\DaldaLio", "auth.json");
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PCINC", "GMANIPULATOR", "DaldaLio"), "auth.json");
 
             using (var stream = new FileStream(secretPath, FileMode.Open, FileAccess.Read))
             {
@@ -268,7 +268,7 @@ namespace DaldaLio
 
         private void ExtractClientSecret()
         {
-            string auth_directory = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\PCINC\GMANIPULATOR\DaldaLio";
+            string auth_directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PCINC", "GMANIPULATOR", "DaldaLio");
             Assembly assmbly = Assembly.GetExecutingAssembly();
             Stream istream = null;
             Stream ostream = null;
@@ -293,7 +293,7 @@ namespace DaldaLio
 
         private void CleanupSecret()
         {
-            string auth_directory = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\PCINC\GMANIPULATOR\DaldaLio";
+            string auth_directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PCINC", "GMANIPULATOR", "DaldaLio");
             string jsonFullPath = Path.Combine(auth_directory, "auth.json");
 
             if (Directory.Exists(auth_directory))

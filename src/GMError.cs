@@ -51,7 +51,7 @@ namespace DaldaLio
             errorExtString = "";
         }
 
-        public void SetError(string msg, int code, string ext)
+        public void SetError(string msg, int code, string ext = "")
         {
             errorString = msg;
             errorCode = code;
@@ -68,5 +68,34 @@ namespace DaldaLio
             errorCode = error.Code;
             errorExtString = error.ExtendedError;
         }
+
+        /// <summary>
+        /// The codes that GMTask passes, with the values the other modules use for the same cases.
+        /// </summary>
+        public static class Fail
+        {
+            public const int ERR_FIELDNAMEUNKNOWN = -16014;
+            public const int ERR_FIELDREADERROR = -16013;
+            public const int ERR_RECORDNOTFOUND = -16003;
+            public const int NET_EWS_APPERROR = -400;
+        }
+    }
+
+    /// <summary>
+    /// The codes that GMMail and GMContact pass, with the values the other modules use for the
+    /// same cases.
+    /// </summary>
+    static class GMErrors
+    {
+        public const int UserIDUnspecified = -16008;
+        public const int GMeneral = -400;
+        public const int GMeventWriteFail = -16003;
+        public const int InvalidFieldName = -16014;
+        public const int ReadOnlyField = -16013;
+        public const int RecordIDNotInFolder = -16003;
+        public const int GENERAL_ERROR = -400;
+        public const int INVALID_PARAM = -16014;
+        public const int READONLY_PROPERTY = -16013;
+        public const int FOLDER_NOT_EXIST = -16003;
     }
 }

@@ -437,7 +437,7 @@ namespace DaldaLio
 
                     // BatchDelete removes the messages permanently without moving them through
                     // TRASH, so they cannot be recovered afterwards.
-                    if (response.Messages.Count > 0)
+                    if (response.Messages is object && response.Messages.Count > 0)
                     {
                         BatchDeleteMessagesRequest bdreq = new BatchDeleteMessagesRequest();
                         for (int i = 0; i < response.Messages.Count; i++)
@@ -535,14 +535,6 @@ namespace DaldaLio
 
             try
             {
-                // A folder must have been opened or created first, even though the fetch itself
-                // does not use it.
-                if (m_currentFolder is null)
-                {
-                    lastError.SetError("No current folder opened", GMErrors.RecordIDNotInFolder);
-                    return null;
-                }
-
                 UsersResource.MessagesResource.GetRequest request = service.Users.Messages.Get(UserID, messageId);
 
                 Message msg = request.Execute();
@@ -2391,13 +2383,13 @@ namespace DaldaLio
                         }
                         break;
                     case "cc":
-                        if (header.Name == "CC")
+                        if (header.Name == "Cc")
                         {
                             retValue = header.Value;
                         }
                         break;
                     case "bcc":
-                        if (header.Name == "BCC")
+                        if (header.Name == "Bcc")
                         {
                             retValue = header.Value;
                         }
