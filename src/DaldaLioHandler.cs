@@ -1444,6 +1444,10 @@ namespace DaldaLio {
                         lastError.SetError("Invalid record type specified.", -16011, m_strRecordType);
                         break;
                 }
+                // The saved copy now exists, so a later SaveRecord updates it rather than
+                // inserting it again.
+                if (strRet != "!!ERROR!!")
+                    m_bNewRecord = false;
             }
             catch (Exception e) {
                 lastError.SetError("Exception: " + e.Message, -400, "SaveRecord");

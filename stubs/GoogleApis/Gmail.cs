@@ -106,6 +106,8 @@ namespace Google.Apis.Gmail.v1
             string base64 = sent.Raw.Replace('-', '+').Replace('_', '/');
             byte[] raw = Convert.FromBase64String(base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '='));
             MimeMessage mime = MimeMessage.Load(new MemoryStream(raw));
+            if (mime.From.Count == 0)
+                mime.From.Add(MailboxAddress.Parse(Admin.Directory.directory_v1.DirectoryStore.AccountEmail));
             Message msg = new Message() { Id = Server.NewId(16), LabelIds = new List<string>(labelIds ?? new List<string>()) };
             msg.ThreadId = sent.ThreadId ?? msg.Id;
             msg.SizeEstimate = raw.Length;
