@@ -1034,10 +1034,10 @@ namespace DaldaLio {
                                         break;
                                     case "timeMax":
                                         if (ev.End.DateTime != null)
-                                            bFound = ev.End.DateTime > Convert.ToDateTime(splitPair[1]);
+                                            bFound = ev.End.DateTime < Convert.ToDateTime(splitPair[1]);
                                         else {
                                             if (ev.End.Date != null)
-                                                bFound = Convert.ToDateTime(ev.End.Date) > Convert.ToDateTime(splitPair[1]);
+                                                bFound = Convert.ToDateTime(ev.End.Date) < Convert.ToDateTime(splitPair[1]);
                                         }
                                         break;
                                     case "updatedMin":

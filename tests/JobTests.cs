@@ -13,17 +13,6 @@ namespace DaldaLio.Tests
     {
         const string Account = "ada.admin@daldalio.test";
 
-        static List<string> Records(DaldaLioHandler h)
-        {
-            List<string> ids = new List<string>();
-            for (string id = h.GetFirstRecord(); id != "END"; id = h.GetNextRecord())
-            {
-                Assert.NotEqual("!!ERROR!!", id);
-                ids.Add(id);
-            }
-            return ids;
-        }
-
         [Fact]
         public void SignIn()
         {
@@ -71,11 +60,12 @@ namespace DaldaLio.Tests
         [Fact]
         public void MailFolders()
         {
+            string sent = Session.Send(Session.SignedIn(), Session.Unique("Counted"));
             DaldaLioHandler h = Session.SignedIn();
             Assert.Equal("INBOX", h.GetFirstFolder("mail"));
             Assert.Equal("SENT", h.GetNextFolder());
             Assert.Equal("system", h.GetFolderProperty("type"));
-            Session.Send(h, Session.Unique("Counted"));
+            Assert.Equal(sent, h.GetFirstRecord());
             Assert.True(h.OpenFolder("SENT", "mail"));
             Assert.Equal(h.GetFolderProperty("messagestotal"), h.GetRecordCount().ToString());
             Assert.True(h.GetRecordCount() > 0);
@@ -142,6 +132,7 @@ namespace DaldaLio.Tests
             Assert.True(h.GetRecordCount() > 0);
             Assert.True(h.ClearDeletedRecords(), h.GetLastError());
             Assert.Equal(0, h.GetRecordCount());
+            Assert.True(h.ClearDeletedRecords(), h.GetLastError());
             Assert.False(h.OpenRecord(id, "mail"));
         }
 
@@ -161,7 +152,7 @@ namespace DaldaLio.Tests
                 Assert.Equal(id, h.SaveRecord("dontsend"));
             }
             Assert.True(h.OpenFolder(label, "mail"));
-            Assert.Equal(new List<string>() { second, first }, Records(h));
+            Assert.Equal(new List<string>() { second, first }, Session.Records(h));
             Assert.True(h.OpenRecord(first, "mail"));
             Assert.StartsWith("First", h.GetFieldValue("subject", ""));
             Assert.Equal("bob@example.com, carol@example.com", h.GetFieldValue("to", ""));
@@ -177,7 +168,7 @@ namespace DaldaLio.Tests
             Assert.True(h.NewFolder(Session.Unique("Records")));
             string lunch = Session.Save(h, "calendar", "summary", "Lunch", "start", "2026-12-20 12:00", "end", "2026-12-20 13:00");
             string review = Session.Save(h, "calendar", "summary", "Review", "start", "2026-12-21 09:00", "end", "2026-12-21 10:00");
-            Assert.Equal(new List<string>() { lunch, review }, Records(h));
+            Assert.Equal(new List<string>() { lunch, review }, Session.Records(h));
             Assert.True(h.OpenFolder(h.GetFolderProperty("id"), "calendar"));
             Assert.True(h.OpenRecord(lunch, "calendar"));
             Assert.Equal("Lunch", h.GetFieldValue("summary", ""));
@@ -195,7 +186,7 @@ namespace DaldaLio.Tests
             string bob = Session.Save(h, "contact", "givenname", "Bob", "addresscity", "Springfield", "organizationname", "Globex");
             Assert.True(h.OpenFolder(group, "contact"));
             Assert.Equal(2, h.GetRecordCount());
-            Assert.Equal(new List<string>() { alice, bob }, Records(h));
+            Assert.Equal(new List<string>() { alice, bob }, Session.Records(h));
             Assert.True(h.OpenRecord(alice, "contact"));
             Assert.Equal("Alice Anders", h.GetFieldValue("displayname", ""));
             Assert.Equal("alice@example.com", h.GetFieldValue("emailaddress", "work"));
@@ -211,7 +202,7 @@ namespace DaldaLio.Tests
             Assert.True(h.OpenFolder(h.GetFolderProperty("id"), "task"));
             string milk = Session.Save(h, "task", "title", "Buy milk", "notes", "2 litres", "due", "2026-12-20 00:00");
             string car = Session.Save(h, "task", "title", "Wash car");
-            Assert.Equal(new List<string>() { milk, car }, Records(h));
+            Assert.Equal(new List<string>() { milk, car }, Session.Records(h));
             Assert.True(h.OpenRecord(milk, "task"));
             Assert.Equal("2 litres", h.GetFieldValue("notes", ""));
             Assert.Equal("needsAction", h.GetFieldValue("status", ""));
@@ -225,7 +216,7 @@ namespace DaldaLio.Tests
             string id = Session.Send(h, subject, Path.Combine(AppContext.BaseDirectory, "DaldaLio.Tests.dll"));
             Assert.True(h.FilterByField("has", "attachment", true));
             Assert.True(h.FilterByField("from", Account, true));
-            Assert.Equal(new List<string>() { id }, Records(h));
+            Assert.Equal(new List<string>() { id }, Session.Records(h));
             Assert.True(h.FilterByField("-", subject.Split(' ')[1], true));
             Assert.Equal("END", h.GetFirstRecord());
             Assert.True(h.FilterByLastModified(DateTime.Now.AddHours(1).ToString()));
@@ -242,11 +233,11 @@ namespace DaldaLio.Tests
             string review = Session.Save(h, "calendar", "summary", "Budget review", "start", "2026-12-21 09:00", "end", "2026-12-21 10:00");
             Assert.True(h.FilterByField("q", "lunch", false));
             Assert.True(h.FilterByField("timeMin", "2026-12-19 00:00", true));
-            Assert.Equal(new List<string>() { lunch }, Records(h));
+            Assert.Equal(new List<string>() { lunch }, Session.Records(h));
             Assert.True(h.FilterByField("timemin", "2026-12-21 00:00", false));
-            Assert.Equal(new List<string>() { review }, Records(h));
+            Assert.Equal(new List<string>() { review }, Session.Records(h));
             Assert.True(h.FilterByLastModified(DateTime.Now.AddHours(-1).ToString()));
-            Assert.Equal(new List<string>() { lunch, review }, Records(h));
+            Assert.Equal(new List<string>() { lunch, review }, Session.Records(h));
         }
 
         [Fact]
@@ -260,11 +251,11 @@ namespace DaldaLio.Tests
             string bob = Session.Save(h, "contact", "givenname", "Bob", "organizationname", "Globex");
             Assert.True(h.OpenFolder(group, "contact"));
             Assert.True(h.FilterByField("givenname", "ali", false));
-            Assert.Equal(new List<string>() { alice }, Records(h));
+            Assert.Equal(new List<string>() { alice }, Session.Records(h));
             Assert.True(h.FilterByField("organizationname", "GLOBEX", false));
-            Assert.Equal(new List<string>() { bob }, Records(h));
+            Assert.Equal(new List<string>() { bob }, Session.Records(h));
             Assert.True(h.FilterByLastModified(DateTime.Now.ToString()));
-            Assert.Equal(new List<string>() { alice, bob }, Records(h));
+            Assert.Equal(new List<string>() { alice, bob }, Session.Records(h));
         }
 
         [Fact]
@@ -277,9 +268,9 @@ namespace DaldaLio.Tests
             string done = Session.Save(h, "task", "title", "Done", "status", "completed", "due", "2026-12-20 00:00");
             string open = Session.Save(h, "task", "title", "Open", "due", "2026-12-22 00:00");
             Assert.True(h.FilterByField("showcompleted", "false", false));
-            Assert.Equal(new List<string>() { open }, Records(h));
+            Assert.Equal(new List<string>() { open }, Session.Records(h));
             Assert.True(h.FilterByField("duemax", "2026-12-21 00:00", false));
-            Assert.Equal(new List<string>() { done }, Records(h));
+            Assert.Equal(new List<string>() { done }, Session.Records(h));
             Assert.True(h.FilterByLastModified(DateTime.Now.AddHours(1).ToString()));
             Assert.Equal("END", h.GetFirstRecord());
         }

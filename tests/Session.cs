@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using DaldaLio;
 using Xunit;
@@ -40,6 +41,18 @@ namespace DaldaLio.Tests
             Assert.True(handler.OpenFolder("SENT", "mail"));
             Assert.True(handler.FilterByField("subject", subject, false));
             return handler.GetFirstRecord();
+        }
+
+        /// <summary>The ids that GetFirstRecord and GetNextRecord go over.</summary>
+        public static List<string> Records(DaldaLioHandler handler)
+        {
+            List<string> ids = new List<string>();
+            for (string id = handler.GetFirstRecord(); id != "END"; id = handler.GetNextRecord())
+            {
+                Assert.NotEqual("!!ERROR!!", id);
+                ids.Add(id);
+            }
+            return ids;
         }
 
         /// <summary>Fills and saves a new record of the open folder, one field a pair of texts.</summary>
