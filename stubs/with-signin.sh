@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Runs a command against the stand-in for Google's sign-in (stubs/SignIn) and the stand-in browser
-# (stubs/bin/xdg-open): restores the solution, builds and starts the stand-in on 127.0.0.1 (port
+# (stubs/bin/xdg-open): builds the solution, starts the stand-in on 127.0.0.1 (port
 # SIGNIN_PORT, 8765 by default), runs the command with HTTPS_PROXY, NO_PROXY, SSL_CERT_FILE and
 # PATH set for it, then ends the stand-in and exits with the command's code.
 # Usage: stubs/with-signin.sh COMMAND [ARG...]
@@ -9,9 +9,8 @@ here="$(cd "$(dirname "$0")" && pwd)"
 root="$(dirname "$here")"
 port="${SIGNIN_PORT:-8765}"
 work="$(mktemp -d)"
-dotnet restore "$root" -v q >&2 || exit 1
-dotnet build "$here/SignIn/SignIn.csproj" -nologo -v q -o "$work/signin" >&2 || exit 1
-dotnet "$work/signin/SignIn.dll" "$port" "$work/ca.pem" "$root/src/Resources/client_secret.json" >"$work/signin.log" 2>&1 &
+dotnet build "$root" -nologo -v q >&2 || exit 1
+dotnet "$here/SignIn/bin/Debug/net10.0/SignIn.dll" "$port" "$work/ca.pem" "$root/src/Resources/client_secret.json" >"$work/signin.log" 2>&1 &
 pid=$!
 for _ in $(seq 100); do
     [ -s "$work/ca.pem" ] && break
