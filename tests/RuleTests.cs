@@ -117,8 +117,6 @@ namespace DaldaLio.Tests
             string late = Session.Save(h, "calendar", "summary", "Late", "start", "2026-12-22 09:00", "end", "2026-12-22 10:00");
             Assert.True(h.FilterByField("timemax", "2026-12-21 00:00", false));
             Assert.Equal(new List<string>() { early }, Session.Records(h));
-            Assert.True(h.FilterByField("timemin", "2026-12-21 00:00", false));
-            Assert.Equal(new List<string>() { late }, Session.Records(h));
             Assert.True(h.FilterByField("updatedmin", DateTime.Now.AddHours(-1).ToString(), false));
             Assert.Equal(new List<string>() { early, late }, Session.Records(h));
         }

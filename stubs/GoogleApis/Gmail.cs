@@ -362,8 +362,6 @@ namespace Google.Apis.Gmail.v1
 
         public class MessagesResource
         {
-            public AttachmentsResource Attachments { get; } = new AttachmentsResource();
-
             public ListRequest List(string userId)
             {
                 return new ListRequest() { UserId = userId };
