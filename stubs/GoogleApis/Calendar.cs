@@ -67,7 +67,7 @@ namespace Google.Apis.Calendar.v3
             return Events[id];
         }
 
-        /// <summary>Events that are not deleted, or all of them when showDeleted.</summary>
+        /// <summary>The event with that id, unless it is deleted (cancelled): 404 otherwise.</summary>
         public static Event Find(string calendarId, string eventId)
         {
             Event found = EventsOf(calendarId).FirstOrDefault(e => e.Id == eventId && e.Status != "cancelled");
