@@ -841,17 +841,16 @@ namespace DaldaLio {
                             m_recordsCalendar = calHandler.GetRecordList(((CalendarListEntry)m_objCurrentFolder).Id, filterString);
                         }
                         //we only convert/apply the filter if we have a filter string
+                        // Calendar and contact filters are also applied locally after the fetch,
+                        // so a filter that leaves nothing answers END like an empty folder.
+                        if (filterString != "" && m_recordsCalendar != null)
+                            m_recordsCalendar = ApplyCalendarFilter(m_recordsCalendar);
                         if (m_recordsCalendar == null || m_recordsCalendar.Count == 0) {
                             m_objCurrentRecord = null;
                             m_intRecordIdx = 0;
                             strRet = "END";
                             break;
                         }
-                        // Calendar and contact filters are also applied locally after the fetch.
-                        // If the filter leaves nothing, index 0 below throws and is reported as
-                        // -400.
-                        if (filterString != "")
-                            m_recordsCalendar = ApplyCalendarFilter(m_recordsCalendar);
                         m_objCurrentRecord = m_recordsCalendar[0];
                         m_intRecordIdx = 0;
                         m_strRecordType = m_strFolderType.ToLower();
@@ -861,14 +860,14 @@ namespace DaldaLio {
                         // The contact list call takes no filter string, so contact filtering
                         // happens only through ApplyContactFilter.
                         m_recordsContact = cntctHandler.GetRecordList((ContactGroup)m_objCurrentFolder);
+                        if (filterString != "" && m_recordsContact != null)
+                            m_recordsContact = ApplyContactFilter(m_recordsContact);
                         if (m_recordsContact == null || m_recordsContact.Count == 0) {
                             m_objCurrentRecord = null;
                             m_intRecordIdx = 0;
                             strRet = "END";
                             break;
                         }
-                        if (filterString != "")
-                            m_recordsContact = ApplyContactFilter(m_recordsContact);
                         m_objCurrentRecord = m_recordsContact[0];
                         m_intRecordIdx = 0;
                         m_strRecordType = m_strFolderType.ToLower();
@@ -986,7 +985,7 @@ namespace DaldaLio {
 
         /// <summary>
         /// Narrows calendar events after they are fetched. GetFirstRecord calls it only when a
-        /// filter string was built and the list is not empty.
+        /// filter string was built and a list was returned.
         /// </summary>
         public IList<Event> ApplyCalendarFilter(IList<Event> eventList) {
             IList<Event> filteredList = new List<Event>();
@@ -1008,9 +1007,10 @@ namespace DaldaLio {
                 if (m_strFilterString != "") {
                     string[] subQueries = m_strFilterString.Split('\n');
                     string[] splitPair;
-                    bool bFound;
+                    bool bFound, bDateTerm;
                     foreach (Event ev in eventList) {
                         bFound = false;
+                        bDateTerm = false;
                         foreach (string subQuery in subQueries) {
                             splitPair = subQuery.Split('=');
                             // The free-text q terms are not checked here. Within this loop, only
@@ -1019,6 +1019,7 @@ namespace DaldaLio {
                                 continue;	//skip
                             }
                             else {
+                                bDateTerm = true;
                                 // The keys are compared with case here, and they match the case
                                 // that ToCalFilterString writes.
                                 switch (splitPair[0]) {
@@ -1048,13 +1049,13 @@ namespace DaldaLio {
                                         break;
                                 }
                                 // Terms are ORed: the first matching term is enough to keep the
-                                // event. An event that matches none of the date terms is left out,
-                                // including when the only terms are q terms.
+                                // event. An event that matches none of the date terms is left out;
+                                // with q terms only, every event the server returned is kept.
                                 if (bFound)
                                     break; //exit for
                             }
                         }
-                        if (bFound)
+                        if (bFound || !bDateTerm)
                             filteredList.Add(ev);
                     }
                 }

@@ -435,10 +435,10 @@ namespace DaldaLio
 		{
 			try
 			{
+				// A failed open leaves no current person, so the caller gets null.
+				m_currentPerson = null;
 				PeopleResource.GetRequest getRequest = service.People.Get(personID);
 				getRequest.PersonFields = PersonFieldsMask;
-				// A failed open leaves m_currentPerson as it was before the call, so the return
-				// value may be a person from an earlier call. Check lastError to tell these apart.
 				m_currentPerson = getRequest.Execute();
 				if (m_currentPerson == null)
 				{

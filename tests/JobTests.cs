@@ -191,6 +191,8 @@ namespace DaldaLio.Tests
             Assert.Equal("Alice Anders", h.GetFieldValue("displayname", ""));
             Assert.Equal("alice@example.com", h.GetFieldValue("emailaddress", "work"));
             Assert.Equal("555-0101", h.GetFieldValue("phonenumber", "work"));
+            Assert.True(h.DeleteRecord(bob, true));
+            Assert.False(h.OpenRecord(bob, "contact"));
         }
 
         [Fact]
@@ -238,6 +240,10 @@ namespace DaldaLio.Tests
             Assert.Equal(new List<string>() { review }, Session.Records(h));
             Assert.True(h.FilterByLastModified(DateTime.Now.AddHours(-1).ToString()));
             Assert.Equal(new List<string>() { lunch, review }, Session.Records(h));
+            Assert.True(h.FilterByField("q", "budget", false));
+            Assert.Equal(new List<string>() { review }, Session.Records(h));
+            Assert.True(h.FilterByLastModified(DateTime.Now.AddHours(1).ToString()));
+            Assert.Equal("END", h.GetFirstRecord());
         }
 
         [Fact]
@@ -256,6 +262,8 @@ namespace DaldaLio.Tests
             Assert.Equal(new List<string>() { bob }, Session.Records(h));
             Assert.True(h.FilterByLastModified(DateTime.Now.ToString()));
             Assert.Equal(new List<string>() { alice, bob }, Session.Records(h));
+            Assert.True(h.FilterByField("givenname", "zoe", false));
+            Assert.Equal("END", h.GetFirstRecord());
         }
 
         [Fact]
