@@ -350,7 +350,7 @@ namespace DaldaLio {
                         // An empty folder list throws here and is reported as -400.
                         strRet = m_foldersMail[0].Id;
                         m_objCurrentFolder = m_foldersMail[m_intFolderIdx];
-                        m_strFolderType = folderType;
+                        m_strFolderType = "mail";
                         break;
                     case "calendar":
                         ResetLists();
@@ -360,9 +360,8 @@ namespace DaldaLio {
                         // A false flag marks the current folder as a CalendarListEntry rather than
                         // a Calendar. Every calendar cast elsewhere depends on this flag.
                         m_bOpenedCalendar = false;
-                        // Only the calendar type is stored normalised. The other branches keep the
-                        // caller's text, which the exact-match switches in the filter functions
-                        // compare against.
+                        // Every type is stored in lower case, as the exact-match switches in the
+                        // filter functions compare against it.
                         m_strFolderType = "calendar";
                         break;
                     case "contact":
@@ -370,14 +369,14 @@ namespace DaldaLio {
                         m_foldersContact = cntctHandler.GetFolderList();
                         strRet = m_foldersContact[0].ResourceName;
                         m_objCurrentFolder = m_foldersContact[m_intFolderIdx];
-                        m_strFolderType = folderType;
+                        m_strFolderType = "contact";
                         break;
                     case "task":
                         ResetLists();
                         m_foldersTask = taskHandler.GetFolderList();
                         strRet = m_foldersTask[0].Id;
                         m_objCurrentFolder = m_foldersTask[m_intFolderIdx];
-                        m_strFolderType = folderType;
+                        m_strFolderType = "task";
                         break;
                     default:
                         lastError.SetError("Invalid folder type specified.", -16011, "GetFirstFolder");
@@ -918,14 +917,18 @@ namespace DaldaLio {
 
         /// <summary>
         /// Filters contacts by "name=value" terms separated by "\n". Each term is a
-        /// case-insensitive substring match, and the terms are ORed. A last-modified filter leaves
-        /// the list unchanged here.
+        /// case-insensitive substring match, and the terms are ORed. A last-modified filter keeps
+        /// the contacts that a source updated at or after its time.
         /// </summary>
         public IList<Person> ApplyContactFilter(IList<Person> contactList) {
             IList<Person> filteredList = new List<Person>();
 
             if (m_bFilterByLastMod) {
-                return contactList;
+                DateTime dt = Convert.ToDateTime(m_strFilterLastMod);
+                foreach (Person p in contactList) {
+                    if (p.Metadata != null && p.Metadata.Sources != null && p.Metadata.Sources.Any(x => x.UpdateTime != null && Convert.ToDateTime(x.UpdateTime) >= dt))
+                        filteredList.Add(p);
+                }
             }
             else if (m_bFilterByString) {
                 //apply the string filter now
@@ -1360,8 +1363,8 @@ namespace DaldaLio {
                 }
                 if (bRecordFound == false)
                     lastError.SetError("Invalid record ID specified.", -16003, "DeleteRecord");
-                else
-                    bRet = true;
+                else if (!bRet)
+                    lastError.SetError("The record could not be deleted.", -16003, "DeleteRecord");
             }
             catch (Exception e) {
                 lastError.SetError("Exception: " + e.Message, -400, "DeleteRecord");
@@ -1662,8 +1665,7 @@ namespace DaldaLio {
                 if (!appendToFilter)
                     m_strFilterString = "";
                 // This switch matches the stored type exactly, without ToLower. It therefore
-                // relies on the type text saved by GetFirstFolder or OpenFolder, and
-                // GetFirstFolder stores the caller's text as given for every type but calendar.
+                // relies on GetFirstFolder and OpenFolder storing the type in lower case.
                 switch (m_strFolderType) {
                     case "mail":
                         m_bFilterByString = true;
@@ -2113,6 +2115,7 @@ namespace DaldaLio {
                 }
                 else {
                     lastError.SetError("No mail record currently opened.", -16007, "");
+                    bRet = false;
                 }
             }
             catch (Exception e) {
@@ -2141,7 +2144,8 @@ namespace DaldaLio {
                     return false;
                 }
 
-                System.Net.Mail.MailMessage message = new MailMessage();
+                // Disposing the message closes the attachment files it opened.
+                using System.Net.Mail.MailMessage message = new MailMessage();
 
                 string[] toAddresses = to.Split(';');
                 foreach (string toAddress in toAddresses) {

@@ -70,78 +70,91 @@ namespace DaldaLio
             // removed by CleanupSecret at the end.
             ExtractClientSecret();
 
-            string secretPath = Path.Combine(
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PCINC", "GMANIPULATOR", "DaldaLio"), "auth.json");
-
-            using (var stream = new FileStream(secretPath, FileMode.Open, FileAccess.Read))
+            try
             {
-                string credPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                credPath = Path.Combine(credPath, "PCINC", "GMANIPULATOR", "DaldaLio", ".credentials", "quickstart.json");
+                string secretPath = Path.Combine(
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PCINC", "GMANIPULATOR", "DaldaLio"), "auth.json");
 
-                UserCredential tmpCred = null;
-                bool threadDone = false;
-                bool cancelOrTimeout = false;
-                DateTime timer = DateTime.Now;
-
-                // The broker call runs on its own thread so this method can stop waiting even if
-                // the browser flow never completes.
-                Thread runThread = new Thread(() =>
+                using (var stream = new FileStream(secretPath, FileMode.Open, FileAccess.Read))
                 {
-                    using(var ts = new CancellationTokenSource())
+                    string credPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                    credPath = Path.Combine(credPath, "PCINC", "GMANIPULATOR", "DaldaLio", ".credentials", "quickstart.json");
+
+                    UserCredential tmpCred = null;
+                    bool threadDone = false;
+                    bool cancelOrTimeout = false;
+                    Exception failure = null;
+                    DateTime timer = DateTime.Now;
+
+                    // The broker call runs on its own thread so this method can stop waiting even if
+                    // the browser flow never completes.
+                    Thread runThread = new Thread(() =>
                     {
-                        // The token is cancelled after 60 seconds; the waiting loop below gives up
-                        // at 65, leaving five seconds for the cancellation to surface.
-                        ts.CancelAfter(TimeSpan.FromMinutes(1));
-                        try
+                        using(var ts = new CancellationTokenSource())
                         {
-                            // FileDataStore with true treats credPath as a full folder path, so
-                            // tokens are stored under the folder named quickstart.json.
-                            tmpCred = GoogleWebAuthorizationBroker.AuthorizeAsync(
-                               GoogleClientSecrets.Load(stream).Secrets,
-                               Scopes,
-                               "user",
-                               ts.Token,
-                               new FileDataStore(credPath, true)).Result;
-                        }
-                        catch(Exception)
-                        {
-                            // Any failure, cancellation included, is reported as a timeout.
-                            cancelOrTimeout = true;
-                        }
-                        threadDone = true;
-                    }                    
-                });
+                            // The token is cancelled after 60 seconds; the waiting loop below gives up
+                            // at 65, leaving five seconds for the cancellation to surface.
+                            ts.CancelAfter(TimeSpan.FromMinutes(1));
+                            try
+                            {
+                                // FileDataStore with true treats credPath as a full folder path, so
+                                // tokens are stored under the folder named quickstart.json.
+                                tmpCred = GoogleWebAuthorizationBroker.AuthorizeAsync(
+                                   GoogleClientSecrets.Load(stream).Secrets,
+                                   Scopes,
+                                   "user",
+                                   ts.Token,
+                                   new FileDataStore(credPath, true)).Result;
+                            }
+                            catch(Exception e)
+                            {
+                                // A cancellation is reported as a timeout; any other failure keeps
+                                // its own message.
+                                cancelOrTimeout = true;
+                                if (!(e.GetBaseException() is OperationCanceledException))
+                                    failure = e.GetBaseException();
+                            }
+                            threadDone = true;
+                        }                    
+                    });
 
-                runThread.Name = "GManip_Auth";
-                runThread.Start();
+                    runThread.Name = "GManip_Auth";
+                    runThread.Start();
 
-                // Busy-waits on the flag; if the 65-second limit is reached first, tmpCred is
-                // still null and an error is set.
-                while(!threadDone)
-                {
-                    if ((DateTime.Now - timer).TotalSeconds > 65)
-                    {                        
-                        break;
+                    // Busy-waits on the flag; if the 65-second limit is reached first, tmpCred is
+                    // still null and an error is set.
+                    while(!threadDone)
+                    {
+                        if ((DateTime.Now - timer).TotalSeconds > 65)
+                        {                        
+                            break;
+                        }
+                    }
+
+                    if(tmpCred != null)
+                    {
+                        returnValue = true;
+                        credential = tmpCred;
+                        CredentialsSavePath = credPath;
+                    }
+                    else if(failure != null)
+                    {
+                        lastError.SetError("Authentication Error", -16009, failure.Message);
+                    }
+                    else if(cancelOrTimeout)
+                    {
+                        lastError.SetError("Authentication Error", -16009, "Authorization attempt timed out. Please try authenticating again.");
+                    }
+                    else
+                    {
+                        lastError.SetError("Authentication Error", -16009, "Credentials failed to save. Try authenticating again.");
                     }
                 }
-
-                if(tmpCred != null)
-                {
-                    returnValue = true;
-                    credential = tmpCred;
-                    CredentialsSavePath = credPath;
-                }
-                else if(cancelOrTimeout)
-                {
-                    lastError.SetError("Authentication Error", -16009, "Authorization attempt timed out. Please try authenticating again.");
-                }
-                else
-                {
-                    lastError.SetError("Authentication Error", -16009, "Credentials failed to save. Try authenticating again.");
-                }
             }
-
-            CleanupSecret();
+            finally
+            {
+                CleanupSecret();
+            }
             return returnValue;
         }
 
@@ -237,32 +250,38 @@ namespace DaldaLio
 
             ExtractClientSecret();
 
-            string secretPath = Path.Combine(
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PCINC", "GMANIPULATOR", "DaldaLio"), "auth.json");
-
-            using (var stream = new FileStream(secretPath, FileMode.Open, FileAccess.Read))
+            try
             {
-                // No cancellation token is used here; if the stored token cannot be used the
-                // broker may wait indefinitely for a browser sign-in.
-                credential = GoogleWebAuthorizationBroker.AuthorizeAsync(
-                                GoogleClientSecrets.Load(stream).Secrets,
-                                Scopes,
-                                "user",                                
-                                CancellationToken.None,
-                                new FileDataStore(credPath, true)).Result;
+                string secretPath = Path.Combine(
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PCINC", "GMANIPULATOR", "DaldaLio"), "auth.json");
 
-                if(credential != null)
+                using (var stream = new FileStream(secretPath, FileMode.Open, FileAccess.Read))
+                using (var ts = new CancellationTokenSource(TimeSpan.FromMinutes(1)))
                 {
-                    returnValue = true;
-                    CredentialsSavePath = credPath;
-                }
-                else
-                {
-                    lastError.SetError("Authentication Error", -16009, "Credentials failed to save. Try authenticating again.");
+                    // If the stored token cannot be used the broker waits for a browser sign-in, for
+                    // a minute at most as in Authenticate.
+                    credential = GoogleWebAuthorizationBroker.AuthorizeAsync(
+                                    GoogleClientSecrets.Load(stream).Secrets,
+                                    Scopes,
+                                    "user",                                
+                                    ts.Token,
+                                    new FileDataStore(credPath, true)).Result;
+
+                    if(credential != null)
+                    {
+                        returnValue = true;
+                        CredentialsSavePath = credPath;
+                    }
+                    else
+                    {
+                        lastError.SetError("Authentication Error", -16009, "Credentials failed to save. Try authenticating again.");
+                    }
                 }
             }
-
-            CleanupSecret();
+            finally
+            {
+                CleanupSecret();
+            }
             return returnValue;
         }
 
@@ -286,9 +305,11 @@ namespace DaldaLio
             // File.Create overwrites any auth.json left behind by an earlier run.
             ostream = File.Create(jsonFullPath);
 
-            istream.CopyTo(ostream);
-
-            ostream.Close();
+            using (istream)
+            using (ostream)
+            {
+                istream.CopyTo(ostream);
+            }
         }
 
         private void CleanupSecret()
@@ -322,9 +343,8 @@ namespace DaldaLio
 
             try
             {
-                // This refresh is not awaited, so it may still be running while the revoke is
-                // sent.
-                credential.RefreshTokenAsync(CancellationToken.None);
+                // The refresh is waited for, so the revoke is sent with the fresh token.
+                credential.RefreshTokenAsync(CancellationToken.None).Wait();
                 var t = credential.RevokeTokenAsync(CancellationToken.None);
                 if (t.Result == true)
                 {

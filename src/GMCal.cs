@@ -580,12 +580,14 @@ namespace DaldaLio
             catch(Google.GoogleApiException gae)
             {
                 // Only a not-found error is recorded and turned into a null result. Any other API
-                // error is swallowed here and also gives null, but without setting lastError.
+                // error is passed on to the caller.
                 if(gae.HttpStatusCode == System.Net.HttpStatusCode.NotFound)
                 {
                     lastError.SetError("Folder not found", -404, gae.Message);
                     result = null;
                 }
+                else
+                    throw;
             }
             catch(Exception ex)
             {
@@ -726,8 +728,8 @@ namespace DaldaLio
 
         /// <summary>
         /// Searches every calendar on the first page of the calendar list, so calendars on later
-        /// pages are never checked. Each failed lookup, such as not-found, is skipped silently, and
-        /// the id must match exactly.
+        /// pages are never checked. Each failed lookup is skipped, a not-found silently and any
+        /// other failure recorded in lastError, and the id must match exactly.
         /// </summary>
         public bool RecordExists(String recordID)
         {
@@ -754,6 +756,8 @@ namespace DaldaLio
                         }
                         catch(Exception ex)
                         {
+                            if(!(ex is Google.GoogleApiException gae && gae.HttpStatusCode == System.Net.HttpStatusCode.NotFound))
+                                lastError.SetError("Exception while testing for record existence", -400, ex.Message);
                         }
                     }
                 }
@@ -969,10 +973,10 @@ namespace DaldaLio
                                     case "optional":
                                         eventAttendee.Optional = true;
                                         break;
-                                    // Any type other than organizer or resource marks the attendee
-                                    // as optional.
+                                    // Any other type, such as "required", leaves the attendee
+                                    // required.
                                     default:
-                                        eventAttendee.Optional = true;
+                                        eventAttendee.Optional = false;
                                         break;
                                 }
 

@@ -120,8 +120,8 @@ namespace DaldaLio
 			try
 			{
 				// Asks the server for as many member names as the group's cached MemberCount
-				// reports, or 50 when that count is absent. The same number then drives the batch
-				// loop below, so it must match what the group held when the group object was read.
+				// reports, or 50 when that count is absent. The names the server returns then
+				// drive the batch loop below, as members may have left since the group was read.
 				int iList2Request = (int)(group.MemberCount == null ? 50 : group.MemberCount);
 				ContactGroupsResource.GetRequest getRequest = service.ContactGroups.Get(group.ResourceName);
 				// An empty Fields string is sent as the request's field selector. The code below
@@ -139,6 +139,7 @@ namespace DaldaLio
 
 				emls = new List<Person>();
 				IList<String> listNames = cgResponse.MemberResourceNames;
+				iList2Request = listNames.Count;
 				List<string> newList = new List<string>(iList2Request);
 				int ipos = 0, x;
 				//Split up the list of records into lists of 50 and loop through them Batch retrieving each
@@ -199,9 +200,9 @@ namespace DaldaLio
 			{
 				ContactGroupsResource.GetRequest getRequest = service.ContactGroups.Get(group.ResourceName);
 
-				ContactGroup cg = getRequest.Execute();
 				try
 				{
+					ContactGroup cg = getRequest.Execute();
 					iCount = (cg.MemberCount == null ? 0 : (int)cg.MemberCount);
 				}
 				catch (Google.GoogleApiException gex)
@@ -491,7 +492,7 @@ namespace DaldaLio
 						bReturn = true;
 					}
 				}
-				catch(Exception ex)
+				catch(Google.GoogleApiException ex) when (ex.HttpStatusCode == System.Net.HttpStatusCode.NotFound)
 				{
 					//Contact does not exist. Eat exception.
 				}
@@ -647,7 +648,7 @@ namespace DaldaLio
 				{
 					foreach (ImClient e in ims)
 					{
-						if (e.Type.ToLower() == type.ToLower())
+						if (e.Type != null && e.Type.ToLower() == type.ToLower())
 						{
 							im = e;
 							ii = ims.IndexOf(e);
@@ -667,9 +668,11 @@ namespace DaldaLio
 						im.FormattedProtocol = value;
 						break;
 					case "imprimary":
-						// Sets Primary on the entry's existing Metadata object and converts the
-						// text with Convert.ToBoolean, so only "true" or "false" in any case is
-						// accepted.
+						// Sets Primary on the entry's Metadata object, made for a new entry, and
+						// converts the text with Convert.ToBoolean, so only "true" or "false" in
+						// any case is accepted.
+						if (im.Metadata == null)
+							im.Metadata = new FieldMetadata();
 						im.Metadata.Primary = Convert.ToBoolean(value);
 						break;
 					case "improtocol":
@@ -781,7 +784,7 @@ namespace DaldaLio
 				// Builds the display form as street, an optional extended line, then "city, region
 				// zip". Example: "1 Main St\nSpringfield, IL 62701". It is rebuilt after each
 				// single field, so partial parts give partial text.
-				string sAddr = string.Format("{0}{1}\n{2}{3}{4}", addr.StreetAddress, addr.ExtendedAddress != "" ? "\n" + addr.ExtendedAddress : "", addr.City, ", " + addr.Region, " " + addr.PostalCode);
+				string sAddr = string.Format("{0}{1}\n{2}{3}{4}", addr.StreetAddress, !string.IsNullOrEmpty(addr.ExtendedAddress) ? "\n" + addr.ExtendedAddress : "", addr.City, ", " + addr.Region, " " + addr.PostalCode);
 				addr.FormattedValue = sAddr;
 				if (ii < 0)
 				{
@@ -892,7 +895,7 @@ namespace DaldaLio
 							ii = orgs.IndexOf(e);
 							break;
 						}
-						if (e.Type.ToLower() == type.ToLower())
+						if (e.Type != null && e.Type.ToLower() == type.ToLower())
 						{
 							org = e;
 							ii = orgs.IndexOf(e);
@@ -1161,7 +1164,7 @@ namespace DaldaLio
 											ii = cntct.EmailAddresses.IndexOf(ete);
 											break;
 										}
-										if (e.Type.ToLower() == type.ToLower())
+										if (e.Type != null && e.Type.ToLower() == type.ToLower())
 										{
 											ete = e;
 											ii = cntct.EmailAddresses.IndexOf(ete);
@@ -1212,7 +1215,7 @@ namespace DaldaLio
 							{
 								// Replaces the first event whose type matches, ignoring case. The
 								// new event goes at the end of the list.
-								if (ev.Type.ToLower() == type.ToLower())
+								if (ev.Type != null && ev.Type.ToLower() == type.ToLower())
 								{
 									cntct.Events.Remove(ev);
 									break;
@@ -1341,7 +1344,7 @@ namespace DaldaLio
 											ii = cntct.Nicknames.IndexOf(nn);
 											break;
 										}
-										if (e.Type.ToLower() == type.ToLower())
+										if (e.Type != null && e.Type.ToLower() == type.ToLower())
 										{
 											nn = e;
 											ii = cntct.Nicknames.IndexOf(nn);
@@ -1438,7 +1441,7 @@ namespace DaldaLio
 									int ii = -1;
 									foreach (PhoneNumber e in cntct.PhoneNumbers)
 									{
-										if (e.Type.ToLower() == type.ToLower())
+										if (e.Type != null && e.Type.ToLower() == type.ToLower())
 										{
 											pn = e;
 											ii = cntct.PhoneNumbers.IndexOf(pn);
@@ -1504,7 +1507,7 @@ namespace DaldaLio
 									int ii = -1;
 									foreach (Relation e in cntct.Relations)
 									{
-										if (e.Type.ToLower() == type.ToLower())
+										if (e.Type != null && e.Type.ToLower() == type.ToLower())
 										{
 											re = e;
 											ii = cntct.Relations.IndexOf(re);
@@ -1656,7 +1659,7 @@ namespace DaldaLio
 									int ii = -1;
 									foreach (Google.Apis.PeopleService.v1.Data.Url e in cntct.Urls)
 									{
-										if (e.Type.ToLower() == type.ToLower())
+										if (e.Type != null && e.Type.ToLower() == type.ToLower())
 										{
 											url = e;
 											ii = cntct.Urls.IndexOf(url);
@@ -1849,7 +1852,7 @@ namespace DaldaLio
 				// There is no break, so when several IM entries share a type the last one wins.
 				foreach (ImClient e in ims)
 				{
-					if (e.Type.ToLower() == type.ToLower())
+					if (e.Type != null && e.Type.ToLower() == type.ToLower())
 					{
 						im = e;
 					}
@@ -2102,8 +2105,20 @@ namespace DaldaLio
                             break;
                         }
                         // Only the first birthday is read, and its structured date is used rather
-                        // than the stored text.
+                        // than the stored text. A birthday without a date gives its text, and a
+                        // date without a year the culture's month and day.
                         Google.Apis.PeopleService.v1.Data.Date date = cntct.Birthdays[0].Date;
+                        if (date == null)
+                        {
+                            retCode = cntct.Birthdays[0].Text ?? "";
+                            break;
+                        }
+                        if (date.Year == null)
+                        {
+                            // 2000 is a leap year, so 29 February can be shown too.
+                            retCode = new DateTime(2000, (int)date.Month, (int)date.Day).ToString("M");
+                            break;
+                        }
 						DateTime dt = new DateTime((int)date.Year, (int)date.Month, (int)date.Day);
 						retCode = dt.ToString();
 						break;

@@ -317,7 +317,7 @@ namespace DaldaLio
                         propData = folder.Type;
                         break;
                     default:
-                        lastError.SetError("Invalid folder property name specified", GMErrors.UserIDUnspecified, propName);
+                        lastError.SetError("Invalid folder property name specified", GMErrors.InvalidFieldName, propName);
                         propData = "!!ERROR!!";
                         break;
                 }
@@ -439,7 +439,7 @@ namespace DaldaLio
                     // TRASH, so they cannot be recovered afterwards.
                     if (response.Messages is object && response.Messages.Count > 0)
                     {
-                        BatchDeleteMessagesRequest bdreq = new BatchDeleteMessagesRequest();
+                        BatchDeleteMessagesRequest bdreq = new BatchDeleteMessagesRequest() { Ids = new List<string>() };
                         for (int i = 0; i < response.Messages.Count; i++)
                         {
                             bdreq.Ids.Add(response.Messages[i].Id);
@@ -664,8 +664,8 @@ namespace DaldaLio
         }
 
         /// <summary>
-        /// Gets the full message to check that it exists. Any error during the fetch, including a
-        /// 404 or a network failure, is swallowed and reported as false without setting lastError.
+        /// Gets the full message to check that it exists. A 404 is reported as false without setting
+        /// lastError; any other failure is recorded in lastError.
         /// </summary>
         public bool RecordExists(string recordID)
         {
@@ -694,7 +694,7 @@ namespace DaldaLio
                         retVal = true;
                     }
                 }
-                catch (Exception ex)
+                catch (GoogleApiException ex) when (ex.HttpStatusCode == HttpStatusCode.NotFound)
                 {
                 }
             }
@@ -752,8 +752,9 @@ namespace DaldaLio
 
         /// <summary>
         /// Saves a Gmail Message. A new record is sent, or with optParams "dontsend" (any case) it
-        /// is stored with the DRAFT label. An existing record has its labels modified. Returns the
-        /// saved message ID, or "!!ERROR!!" with lastError set.
+        /// is stored with the DRAFT label. An existing record has its labels modified and, unless
+        /// "dontsend" is given, is then sent. Returns the saved message ID, or "!!ERROR!!" with
+        /// lastError set.
         /// </summary>
         public string SaveRecord(Message msg, string parentID, string optParams, bool newRecord)
         {
@@ -827,8 +828,10 @@ namespace DaldaLio
                     {
                         if (bSend)
                         {
-                            service.Users.Messages.Send(retMsg, UserID);
-                            retMsg = request.Execute();
+                            // Send takes the whole message as Raw, which a get in raw format gives.
+                            UsersResource.MessagesResource.GetRequest rawRequest = service.Users.Messages.Get(UserID, retMsg.Id);
+                            rawRequest.Format = UsersResource.MessagesResource.GetRequest.FormatEnum.Raw;
+                            retMsg = service.Users.Messages.Send(new Message() { Raw = rawRequest.Execute().Raw }, UserID).Execute();
                         }
                     }
                     if (LabelIDsToRemove is object)
@@ -1047,6 +1050,7 @@ namespace DaldaLio
             {
                 WriteLog("ERROR - Exception adding attachment: " + ex.Message);
                 lastError.SetError("Exception adding attachment", GMErrors.GMeneral, ex.Message);
+                bRetVal = false;
             }
 
             WriteLog("Exiting the AddAttachment subroutine.");
@@ -1064,13 +1068,14 @@ namespace DaldaLio
             try
             {
                 // Create the mail attachment.
-                FileStream fs = new FileStream(filePath, FileMode.Open);
+                FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read);
                 System.Net.Mail.Attachment mailAttach = new System.Net.Mail.Attachment(fs, filename);
                 msg.Attachments.Add(mailAttach);
             }
             catch (Exception ex)
             {
                 lastError.SetError("Exception adding attachment", GMErrors.GMeneral, ex.Message);
+                bRetVal = false;
             }
 
             return bRetVal;
@@ -1689,7 +1694,7 @@ namespace DaldaLio
                         }
                         break;
                     case "htmlbody":
-                        if ((msg.Payload.PartId is null) && (msg.Payload.Body is object))
+                        if ((msg.Payload.Parts is null) && (msg.Payload.Body is object))
                         {
                             if (msg.Payload.MimeType.ToLower().Contains("html"))
                             {

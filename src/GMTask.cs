@@ -212,7 +212,8 @@ namespace DaldaLio
                 // never sees a token and the count stops after the first page.
                 tasksRequest.Fields = "items(id),nextPageToken";
                 Google.Apis.Tasks.v1.Data.Tasks tasks = tasksRequest.Execute();
-                ret = tasks.Items.Count();
+                // A list without tasks comes back with no Items at all.
+                ret = tasks.Items == null ? 0 : tasks.Items.Count();
                 if (tasks.NextPageToken != null)
                 {
                     //Keep paging tasks until we have them all.
@@ -467,8 +468,9 @@ namespace DaldaLio
                     TasksResource.GetRequest request = service.Tasks.Get(taskList.Id, recordID);
                     request.Fields = "id";
                     GTask task = null;
-                    // A 404 is expected for each list that lacks the task, so every failed probe
-                    // is ignored and the search moves on to the next list.
+                    // A 404 is expected for each list that lacks the task, so that probe is
+                    // ignored; any other failure is recorded. Either way the search moves on to
+                    // the next list.
                     try
                     {
                         task = request.Execute();
@@ -478,9 +480,10 @@ namespace DaldaLio
                             break;
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        //Silently ignore bad attempts to read a task list by task ID.
+                        if (!(ex is Google.GoogleApiException gex && gex.HttpStatusCode == System.Net.HttpStatusCode.NotFound))
+                            lastError.SetError("Exception while testing for record existence", GMError.Fail.NET_EWS_APPERROR, ex.Message);
                     }
                 }
             }

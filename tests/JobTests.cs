@@ -18,6 +18,11 @@ namespace DaldaLio.Tests
         {
             DaldaLioHandler h = new DaldaLioHandler();
             Session.ForgetToken();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", "/nonexistent");
+            Assert.False(h.Authorize());
+            Environment.SetEnvironmentVariable("PATH", path);
+            Assert.DoesNotContain("timed out", h.GetLastError());
             Assert.True(h.Authorize(), h.GetLastError());
             Assert.Equal(Account, h.GetFirstFolder("calendar"));
             Assert.NotEqual("!!ERROR!!", h.SaveSession());
@@ -42,6 +47,8 @@ namespace DaldaLio.Tests
             DaldaLioHandler later = new DaldaLioHandler();
             Assert.True(later.LoadSession(session), later.GetLastError());
             Assert.Equal(Account, later.GetFirstFolder("calendar"));
+            Assert.False(later.LoadSession(Convert.ToBase64String(Encoding.UTF8.GetBytes("session_source=WIN&{broken"))));
+            Assert.False(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PCINC", "GMANIPULATOR", "DaldaLio", "auth.json")));
         }
 
         [Fact]
@@ -193,6 +200,7 @@ namespace DaldaLio.Tests
             Assert.Equal("555-0101", h.GetFieldValue("phonenumber", "work"));
             Assert.True(h.DeleteRecord(bob, true));
             Assert.False(h.OpenRecord(bob, "contact"));
+            Assert.Equal(new List<string>() { alice }, Session.Records(h));
         }
 
         [Fact]
@@ -202,6 +210,7 @@ namespace DaldaLio.Tests
             h.GetFirstFolder("task");
             Assert.True(h.NewFolder(Session.Unique("Chores")));
             Assert.True(h.OpenFolder(h.GetFolderProperty("id"), "task"));
+            Assert.Equal(0, h.GetRecordCount());
             string milk = Session.Save(h, "task", "title", "Buy milk", "notes", "2 litres", "due", "2026-12-20 00:00");
             string car = Session.Save(h, "task", "title", "Wash car");
             Assert.Equal(new List<string>() { milk, car }, Session.Records(h));
@@ -260,8 +269,10 @@ namespace DaldaLio.Tests
             Assert.Equal(new List<string>() { alice }, Session.Records(h));
             Assert.True(h.FilterByField("organizationname", "GLOBEX", false));
             Assert.Equal(new List<string>() { bob }, Session.Records(h));
-            Assert.True(h.FilterByLastModified(DateTime.Now.ToString()));
+            Assert.True(h.FilterByLastModified(DateTime.Now.AddHours(-1).ToString()));
             Assert.Equal(new List<string>() { alice, bob }, Session.Records(h));
+            Assert.True(h.FilterByLastModified(DateTime.Now.AddHours(1).ToString()));
+            Assert.Equal("END", h.GetFirstRecord());
             Assert.True(h.FilterByField("givenname", "zoe", false));
             Assert.Equal("END", h.GetFirstRecord());
         }
@@ -301,6 +312,10 @@ namespace DaldaLio.Tests
             Assert.True(h.OpenFolder("DRAFT", "mail"));
             Assert.Equal(draft, h.GetFirstRecord());
             Assert.Equal(subject + " draft", h.GetFieldValue("subject", ""));
+            string resent = h.SaveRecord("");
+            Assert.True(h.OpenFolder("SENT", "mail"));
+            Assert.Equal(resent, h.GetFirstRecord());
+            Assert.Equal(subject + " draft", h.GetFieldValue("subject", ""));
         }
 
         [Fact]
@@ -310,9 +325,12 @@ namespace DaldaLio.Tests
             Assert.True(h.OpenFolder("primary", "calendar"));
             string id = Session.Save(h, "calendar", "summary", "Planning", "start", "2026-12-22 09:00", "end", "2026-12-22 10:00");
             Assert.True(h.SetFieldValue("location", "Room 4", ""));
+            Assert.True(h.SetFieldValue("attendees", "ann@example.com", "required"));
+            Assert.True(h.SetFieldValue("attendees", "ben@example.com", "optional"));
             Assert.Equal(id, h.SaveRecord("dontsend"));
             Assert.True(h.OpenRecord(id, "calendar"));
             Assert.Equal("Room 4", h.GetFieldValue("location", ""));
+            Assert.Equal("ben@example.com", h.GetFieldValue("attendees", "optional"));
             Assert.Equal("1", h.GetFieldValue("sequence", ""));
         }
 
@@ -355,6 +373,9 @@ namespace DaldaLio.Tests
             Assert.False(h.OpenRecord(gone, "mail"));
             Assert.False(h.DeleteRecord(gone, true));
             Assert.Contains("Code: -16003", h.GetLastError());
+            string task = h.CreateTask("2026-12-31", "Year end", "Close books");
+            Assert.False(h.DeleteRecord(task, true));
+            Assert.Contains("Code: -16003", h.GetLastError());
         }
 
         [Fact]
@@ -373,6 +394,8 @@ namespace DaldaLio.Tests
             Assert.True(h.SetFieldValue("body", "Two files", ""));
             Assert.True(h.AddAttachment(gzip.ToArray(), "report.txt", true));
             Assert.True(h.AddAttachment(file, "notes.txt"));
+            Assert.False(h.AddAttachment(plain, "broken.txt", true));
+            Assert.False(h.AddAttachment(file + ".missing", "missing.txt"));
             string id = h.SaveRecord("");
             Assert.True(h.OpenRecord(id, "mail"), h.GetLastError());
             Assert.Equal(2, h.GetAttachmentCount());
@@ -399,6 +422,11 @@ namespace DaldaLio.Tests
             Assert.StartsWith("Body of Report", h.GetFieldValue("body", ""));
             Assert.Equal(1, h.GetAttachmentCount());
             Assert.Equal(Path.GetFileName(file), h.GetAttachmentName(0));
+            string html = Session.Unique("Html");
+            Assert.True(h.SendMail("bob@example.com", "", "", html, "<b>Bold</b>", "", "HTML"));
+            Assert.True(h.FilterByField("subject", html, false));
+            Assert.NotEqual("END", h.GetFirstRecord());
+            Assert.StartsWith("<b>Bold</b>", h.GetFieldValue("htmlbody", ""));
         }
 
         [Fact]

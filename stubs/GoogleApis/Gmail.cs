@@ -38,6 +38,7 @@ namespace Google.Apis.Gmail.v1
         public static readonly List<Label> Labels = new List<Label>();
         public static readonly List<Message> Messages = new List<Message>();
         public static readonly Dictionary<string, byte[]> Attachments = new Dictionary<string, byte[]>();
+        public static readonly Dictionary<string, string> RawText = new Dictionary<string, string>();
         static int userLabels = 0;
 
         static Mailbox()
@@ -119,6 +120,7 @@ namespace Google.Apis.Gmail.v1
             msg.Snippet = string.Join(" ", text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
             msg.Snippet = msg.Snippet.Substring(0, Math.Min(200, msg.Snippet.Length));
             Messages.Insert(0, msg);
+            RawText[msg.Id] = sent.Raw;
             return msg;
         }
 
@@ -429,17 +431,30 @@ namespace Google.Apis.Gmail.v1
                 }
             }
 
+            /// <summary>The full message, or with Format Raw the MIME text in Raw and no Payload.</summary>
             public class GetRequest
             {
                 internal string UserId;
                 internal string Id;
+                public FormatEnum? Format { get; set; }
+
+                public enum FormatEnum
+                {
+                    Raw
+                }
 
                 public Message Execute()
                 {
                     lock (Mailbox.Lock)
                     {
                         Mailbox.CheckUser(UserId);
-                        return Server.Copy(Mailbox.Find(Id));
+                        Message msg = Server.Copy(Mailbox.Find(Id));
+                        if (Format == FormatEnum.Raw)
+                        {
+                            msg.Payload = null;
+                            msg.Raw = Mailbox.RawText[Id];
+                        }
+                        return msg;
                     }
                 }
             }
@@ -657,7 +672,7 @@ namespace Google.Apis.Gmail.v1.Data
 
     public class BatchDeleteMessagesRequest
     {
-        public IList<string> Ids { get; set; } = new List<string>();
+        public IList<string> Ids { get; set; }
     }
 
     public class Draft

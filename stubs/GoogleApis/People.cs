@@ -96,13 +96,14 @@ namespace Google.Apis.PeopleService.v1
             return person;
         }
 
-        /// <summary>Stores the person and fills the display names that the server derives.</summary>
+        /// <summary>Stores the person and fills the update time and display names that the server derives.</summary>
         public static void Store(string resourceName, Person sent)
         {
             Person person = Server.Copy(sent);
             person.ResourceName = resourceName;
             person.ETag = "%" + Server.NewId(20);
             person.Memberships = null;
+            person.Metadata = new PersonMetadata() { Sources = new List<Source>() { new Source() { UpdateTime = Server.Rfc3339(DateTime.UtcNow) } } };
             foreach (Name name in person.Names ?? new List<Name>())
             {
                 name.DisplayName = string.Join(" ", new[] { name.GivenName, name.FamilyName }.Where(n => !string.IsNullOrEmpty(n)));
@@ -408,6 +409,7 @@ namespace Google.Apis.PeopleService.v1.Data
         public IList<Interest> Interests { get; set; }
         public IList<Locale> Locales { get; set; }
         public IList<Membership> Memberships { get; set; }
+        public PersonMetadata Metadata { get; set; }
         public IList<Name> Names { get; set; }
         public IList<Nickname> Nicknames { get; set; }
         public IList<Occupation> Occupations { get; set; }
@@ -484,6 +486,16 @@ namespace Google.Apis.PeopleService.v1.Data
     public class Gender
     {
         public string Value { get; set; }
+    }
+
+    public class PersonMetadata
+    {
+        public IList<Source> Sources { get; set; }
+    }
+
+    public class Source
+    {
+        public string UpdateTime { get; set; }
     }
 
     public class FieldMetadata

@@ -202,7 +202,8 @@ namespace Google.Apis.Tasks.v1
                         Within(t.Updated, UpdatedMin, null)).ToList();
                     string next;
                     List<Data.Task> items = Server.Page(matches, PageToken, MaxResults, out next);
-                    return new Data.Tasks() { Items = items, NextPageToken = next };
+                    // As the service does, a page without tasks has no items.
+                    return new Data.Tasks() { Items = items.Count == 0 ? null : items, NextPageToken = next };
                 }
             }
 
