@@ -341,10 +341,18 @@ namespace DaldaLio.Tests
             Assert.True(h.OpenFolder("contactGroups/myContacts", "contact"));
             string id = Session.Save(h, "contact", "givenname", "Carol", "organizationname", "Initech");
             Assert.True(h.SetFieldValue("organizationname", "Umbrella", "work"));
+            Assert.True(h.SetFieldValue("emailaddress", "carol@example.com", ""));
+            Assert.True(h.SetFieldValue("phonenumber", "555-0102", ""));
             Assert.Equal(id, h.SaveRecord(""));
             Assert.True(h.OpenRecord(id, "contact"));
             Assert.Equal("Umbrella", h.GetFieldValue("organizationname", "work"));
             Assert.Equal("Carol", h.GetFieldValue("givenname", ""));
+            Assert.True(h.SetFieldValue("emailaddress", "carol@home.example", "home"));
+            Assert.True(h.SetFieldValue("phonenumber", "555-0103", "home"));
+            Assert.Equal(id, h.SaveRecord(""));
+            Assert.True(h.OpenRecord(id, "contact"));
+            Assert.Equal("carol@home.example", h.GetFieldValue("emailaddress", "home"));
+            Assert.Equal("555-0103", h.GetFieldValue("phonenumber", "home"));
         }
 
         [Fact]

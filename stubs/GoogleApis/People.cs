@@ -5,6 +5,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using Google.Apis.PeopleService.v1.Data;
 using Google.Apis.Services;
 using Google.Apis.StandIn;
@@ -96,10 +98,14 @@ namespace Google.Apis.PeopleService.v1
             return person;
         }
 
-        /// <summary>Stores the person and fills the update time and display names that the server derives.</summary>
+        /// <summary>
+        /// Stores the person and fills the update time and display names that the server derives.
+        /// An empty text is stored as absent, as the service leaves out fields at their default.
+        /// </summary>
         public static void Store(string resourceName, Person sent)
         {
-            Person person = Server.Copy(sent);
+            JsonSerializerOptions options = new JsonSerializerOptions() { Converters = { new EmptyAsAbsent() } };
+            Person person = JsonSerializer.Deserialize<Person>(JsonSerializer.Serialize(sent), options);
             person.ResourceName = resourceName;
             person.ETag = "%" + Server.NewId(20);
             person.Memberships = null;
@@ -135,6 +141,21 @@ namespace Google.Apis.PeopleService.v1
         public static string NewName()
         {
             return "people/c" + (++next).ToString("D10");
+        }
+
+        /// <summary>Reads an empty string as null.</summary>
+        class EmptyAsAbsent : JsonConverter<string>
+        {
+            public override string Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+            {
+                string text = reader.GetString();
+                return text == "" ? null : text;
+            }
+
+            public override void Write(Utf8JsonWriter writer, string value, JsonSerializerOptions options)
+            {
+                writer.WriteStringValue(value);
+            }
         }
     }
 
