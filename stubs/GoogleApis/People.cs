@@ -37,6 +37,7 @@ namespace Google.Apis.PeopleService.v1
         public static readonly List<ContactGroup> Groups = new List<ContactGroup>();
         public static readonly Dictionary<string, List<string>> Members = new Dictionary<string, List<string>>();
         public const string MyContacts = "contactGroups/myContacts";
+        static readonly JsonSerializerOptions emptyAsAbsent = new JsonSerializerOptions() { Converters = { new EmptyAsAbsent() } };
         static int next = 0;
 
         static PeopleStore()
@@ -104,8 +105,7 @@ namespace Google.Apis.PeopleService.v1
         /// </summary>
         public static void Store(string resourceName, Person sent)
         {
-            JsonSerializerOptions options = new JsonSerializerOptions() { Converters = { new EmptyAsAbsent() } };
-            Person person = JsonSerializer.Deserialize<Person>(JsonSerializer.Serialize(sent), options);
+            Person person = JsonSerializer.Deserialize<Person>(JsonSerializer.Serialize(sent), emptyAsAbsent);
             person.ResourceName = resourceName;
             person.ETag = "%" + Server.NewId(20);
             person.Memberships = null;
