@@ -88,8 +88,8 @@ namespace DaldaLio
     static class GMErrors
     {
         public const int UserIDUnspecified = -16008;
-        public const int GMeneral = -400;
-        public const int GMeventWriteFail = -16003;
+        public const int General = -400;
+        public const int EventWriteFail = -16003;
         public const int InvalidFieldName = -16014;
         public const int ReadOnlyField = -16013;
         public const int RecordIDNotInFolder = -16003;

@@ -455,7 +455,7 @@ namespace DaldaLio
                 }
                 else
                 {
-                    lastError.SetError("Unable to acquire the TRASH label.", GMErrors.GMeneral);
+                    lastError.SetError("Unable to acquire the TRASH label.", GMErrors.General);
                 }
             }
             catch (GoogleApiException ex)
@@ -464,12 +464,12 @@ namespace DaldaLio
                 // records it in lastError, and returns false instead of throwing.
                 if (ex.HttpStatusCode == HttpStatusCode.NotFound)
                 {
-                    lastError.SetError("Could not locate the TRASH label for clearing.", GMErrors.GMeneral);
+                    lastError.SetError("Could not locate the TRASH label for clearing.", GMErrors.General);
                 }
                 else
                 {
 
-                    lastError.SetError("Exception received from Google API:", GMErrors.GMeneral, ex.Message);
+                    lastError.SetError("Exception received from Google API:", GMErrors.General, ex.Message);
                 }
             }
             catch (Exception ex)
@@ -501,7 +501,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception creating a new folder", GMErrors.GMeneral, ex.Message);
+                lastError.SetError("Exception creating a new folder", GMErrors.General, ex.Message);
             }
 
             return bRetVal;
@@ -511,7 +511,7 @@ namespace DaldaLio
         {
             if (m_currentFolder is null)
             {
-                lastError.SetError("No current label folder in memory.", GMErrors.GMeneral);
+                lastError.SetError("No current label folder in memory.", GMErrors.General);
                 return null;
             }
 
@@ -541,7 +541,7 @@ namespace DaldaLio
 
                 if (msg is null)
                 {
-                    lastError.SetError("No email found with that record ID", GMErrors.GMeneral);
+                    lastError.SetError("No email found with that record ID", GMErrors.General);
                 }
                 else
                 {
@@ -575,12 +575,12 @@ namespace DaldaLio
                 else
                 {
 
-                    lastError.SetError("Exception received from Google API:", GMErrors.GMeneral, ex.Message);
+                    lastError.SetError("Exception received from Google API:", GMErrors.General, ex.Message);
                 }
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception opening the record", GMErrors.GMeneral, ex.Message);
+                lastError.SetError("Exception opening the record", GMErrors.General, ex.Message);
             }
 
 
@@ -639,7 +639,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception creating a new record", GMErrors.GMeneral, ex.Message);
+                lastError.SetError("Exception creating a new record", GMErrors.General, ex.Message);
                 return null;
             }
 
@@ -656,7 +656,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception creating a new record", GMErrors.GMeneral, ex.Message);
+                lastError.SetError("Exception creating a new record", GMErrors.General, ex.Message);
                 return null;
             }
 
@@ -700,7 +700,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception while testing for record existence", GMErrors.GMeneral, ex.Message);
+                lastError.SetError("Exception while testing for record existence", GMErrors.General, ex.Message);
                 return false;
             }
 
@@ -744,7 +744,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception deleting a record", GMErrors.GMeneral, ex.Message);
+                lastError.SetError("Exception deleting a record", GMErrors.General, ex.Message);
             }
 
             return bDeleted;
@@ -852,13 +852,13 @@ namespace DaldaLio
                 }
                 else
                 {
-                    lastError.SetError("Failed to create or update event", GMErrors.GMeventWriteFail);
+                    lastError.SetError("Failed to create or update event", GMErrors.EventWriteFail);
                     retVal = "!!ERROR!!";
                 }
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception saving the record", GMErrors.GMeneral, ex.Message);
+                lastError.SetError("Exception saving the record", GMErrors.General, ex.Message);
             }
 
             return retVal;
@@ -943,13 +943,13 @@ namespace DaldaLio
                 }
                 else
                 {
-                    lastError.SetError("Failed to create or update event", GMErrors.GMeventWriteFail);
+                    lastError.SetError("Failed to create or update event", GMErrors.EventWriteFail);
                     retVal = "!!ERROR!!";
                 }
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception saving the record", GMErrors.GMeneral, ex.Message);
+                lastError.SetError("Exception saving the record", GMErrors.General, ex.Message);
             }
 
             return retVal;
@@ -1028,7 +1028,7 @@ namespace DaldaLio
                 if (fs is null)
                 {
                     WriteLog("ERROR - Attachment data stream is invalid");
-                    lastError.SetError("Attachment data stream is invalid.", GMErrors.GMeneral);
+                    lastError.SetError("Attachment data stream is invalid.", GMErrors.General);
                     bRetVal = false;
                 }
                 else
@@ -1049,7 +1049,7 @@ namespace DaldaLio
             catch (Exception ex)
             {
                 WriteLog("ERROR - Exception adding attachment: " + ex.Message);
-                lastError.SetError("Exception adding attachment", GMErrors.GMeneral, ex.Message);
+                lastError.SetError("Exception adding attachment", GMErrors.General, ex.Message);
                 bRetVal = false;
             }
 
@@ -1074,7 +1074,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception adding attachment", GMErrors.GMeneral, ex.Message);
+                lastError.SetError("Exception adding attachment", GMErrors.General, ex.Message);
                 bRetVal = false;
             }
 
@@ -1270,7 +1270,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception encountered while saving attachment to file", GMErrors.GMeneral, ex.Message);
+                lastError.SetError("Exception encountered while saving attachment to file", GMErrors.General, ex.Message);
                 return false;
             }
 
@@ -1619,7 +1619,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception setting field data", GMErrors.GMeneral, ex.Message);
+                lastError.SetError("Exception setting field data", GMErrors.General, ex.Message);
                 bRetVal = false;
             }
 
@@ -1752,7 +1752,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception setting field data", GMErrors.GMeneral, ex.Message);
+                lastError.SetError("Exception setting field data", GMErrors.General, ex.Message);
                 fieldVal = "";
             }
 
@@ -1954,7 +1954,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception setting field data", GMErrors.GMeneral, ex.Message);
+                lastError.SetError("Exception setting field data", GMErrors.General, ex.Message);
                 bRetVal = false;
             }
 
