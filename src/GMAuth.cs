@@ -73,7 +73,7 @@ namespace DaldaLio
             try
             {
                 string secretPath = Path.Combine(
-                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PCINC", "GMANIPULATOR", "DaldaLio"), "auth.json");
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PCINC", "GMANIPULATOR", "DaldaLio", "auth.json");
 
                 using (var stream = new FileStream(secretPath, FileMode.Open, FileAccess.Read))
                 {
@@ -169,7 +169,7 @@ namespace DaldaLio
             string saveFilePath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             // The token file lives inside the folder named quickstart.json, as created by
             // FileDataStore.
-            saveFilePath = Path.Combine(saveFilePath.ToString(), "PCINC", "GMANIPULATOR", "DaldaLio", ".credentials", "quickstart.json",
+            saveFilePath = Path.Combine(saveFilePath, "PCINC", "GMANIPULATOR", "DaldaLio", ".credentials", "quickstart.json",
                                         "Google.Apis.Auth.OAuth2.Responses.TokenResponse-user");
 
             if (!File.Exists(saveFilePath) && !Directory.Exists(saveFilePath))
@@ -253,7 +253,7 @@ namespace DaldaLio
             try
             {
                 string secretPath = Path.Combine(
-                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PCINC", "GMANIPULATOR", "DaldaLio"), "auth.json");
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PCINC", "GMANIPULATOR", "DaldaLio", "auth.json");
 
                 using (var stream = new FileStream(secretPath, FileMode.Open, FileAccess.Read))
                 using (var ts = new CancellationTokenSource(TimeSpan.FromMinutes(1)))
@@ -288,7 +288,7 @@ namespace DaldaLio
         private void ExtractClientSecret()
         {
             string auth_directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PCINC", "GMANIPULATOR", "DaldaLio");
-            Assembly assmbly = Assembly.GetExecutingAssembly();
+            Assembly assembly = Assembly.GetExecutingAssembly();
             Stream istream = null;
             Stream ostream = null;
 
@@ -298,7 +298,7 @@ namespace DaldaLio
             }
 
             // The resource name must match the embedded file; a null stream here throws on CopyTo.
-            istream = assmbly.GetManifestResourceStream("DaldaLio.Resources.client_secret.json");
+            istream = assembly.GetManifestResourceStream("DaldaLio.Resources.client_secret.json");
 
             string jsonFullPath = Path.Combine(auth_directory, "auth.json");
 
