@@ -265,10 +265,10 @@ namespace DaldaLio {
                     ApplicationName = AppName
                 });
                 ResetStateFlags();
-                var mailQuery = service.Users.List();
-                var responseMail = mailQuery.Execute();
-                m_objCurrentAccount = responseMail.UsersValue[0];
-                m_listAccts = responseMail.UsersValue;
+                var usersQuery = service.Users.List();
+                var responseUsers = usersQuery.Execute();
+                m_objCurrentAccount = responseUsers.UsersValue[0];
+                m_listAccts = responseUsers.UsersValue;
                 strRet = m_objCurrentAccount.Id;
                 m_intAcctIdx = 0;
             }
