@@ -811,7 +811,7 @@ namespace DaldaLio
 
                     // The delete response body is empty, so success is taken to mean the call did
                     // not throw.
-                    var delResult = delReq.Execute();
+                    delReq.Execute();
                     result = true;
                 }
             }
@@ -1034,11 +1034,11 @@ namespace DaldaLio
                             if(value == "")
                                 break;
 
-                            Google.Apis.Calendar.v3.Data.EventDateTime endateTime = new Google.Apis.Calendar.v3.Data.EventDateTime();
+                            Google.Apis.Calendar.v3.Data.EventDateTime endDateTime = new Google.Apis.Calendar.v3.Data.EventDateTime();
                             // Only DateTime is set, so events built through this method are always
                             // timed and never all-day.
-                            endateTime.DateTime = System.Convert.ToDateTime(value);
-                            theEvent.End = endateTime;
+                            endDateTime.DateTime = System.Convert.ToDateTime(value);
+                            theEvent.End = endDateTime;
                             break;
                         }
                     case "endtimeunspecified":
@@ -1776,7 +1776,7 @@ namespace DaldaLio
                         if(theEvent.Sequence == null)
                             break;
 
-                        result = System.Convert.ToString((int)theEvent.Sequence);
+                        result = System.Convert.ToString(theEvent.Sequence);
                         break;
                     }
                     case "source":
