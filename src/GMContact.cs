@@ -115,7 +115,7 @@ namespace DaldaLio
 		//or null if the folder has no members. Exceptions are passed on to the caller.
 		public List<Person> GetRecordList(ContactGroup group)
 		{
-			List<Person> emls = null;
+			List<Person> people = null;
 
 			try
 			{
@@ -137,7 +137,7 @@ namespace DaldaLio
 					return null;
 				}
 
-				emls = new List<Person>();
+				people = new List<Person>();
 				IList<String> listNames = cgResponse.MemberResourceNames;
 				iList2Request = listNames.Count;
 				List<string> newList = new List<string>(iList2Request);
@@ -159,10 +159,8 @@ namespace DaldaLio
 					}
 
 					// Each batch-get request sends one chunk of names, never more than 50.
-					Repeatable<System.String> ResourceNames = new Repeatable<String>(newList);
-					
 					PeopleResource.GetBatchGetRequest request = service.People.GetBatchGet();
-					request.ResourceNames = ResourceNames;
+					request.ResourceNames = new Repeatable<String>(newList);
 					// Uses the full read mask, so every Person in the list carries memberships and
 					// metadata as well as the editable fields.
 					request.PersonFields = PersonFieldsMask;
@@ -170,7 +168,7 @@ namespace DaldaLio
 					GetPeopleResponse response = request.Execute();
 					foreach (PersonResponse pr in response.Responses)
 					{
-						emls.Add(pr.Person);
+						people.Add(pr.Person);
 					}
 
 					// The buffer is reused across passes. Clearing it here keeps names from the
@@ -188,7 +186,7 @@ namespace DaldaLio
 				throw;
 			}
 
-			return emls;
+			return people;
 		}
 
 		//Retrieves the number of records in a specified folder.
@@ -257,7 +255,7 @@ namespace DaldaLio
 						break;
 					case "membercount":
 						// An absent member count gives an empty string, not "0".
-						strReturn = folder.MemberCount == null ? "" : ((int)folder.MemberCount).ToString();
+						strReturn = folder.MemberCount == null ? "" : folder.MemberCount.ToString();
 						break;
 					// Members are joined with CRLF, one resource name per line. No members gives
 					// an empty string.
@@ -606,8 +604,7 @@ namespace DaldaLio
 							getRequest.PersonFields = PersonFieldsMask;
 							// The re-read replaces m_currentPerson with a copy that includes the
 							// new membership and a fresh ETag. A later update needs that ETag.
-							Person cntct2 = getRequest.Execute();
-							m_currentPerson = cntct2;
+							m_currentPerson = getRequest.Execute();
 						}
 					}
 				}
@@ -1152,7 +1149,7 @@ namespace DaldaLio
 							{
 								if (cntct.EmailAddresses.Count > 0)
 								{
-									EmailAddress ete = null;
+									EmailAddress email = null;
 									int ii = -1;
 									foreach (EmailAddress e in cntct.EmailAddresses)
 									{
@@ -1160,35 +1157,35 @@ namespace DaldaLio
 										// matched entry is moved to the end of the list.
 										if (e.Type == null && type.ToLower() == "work")
 										{
-											ete = e;
-											ii = cntct.EmailAddresses.IndexOf(ete);
+											email = e;
+											ii = cntct.EmailAddresses.IndexOf(email);
 											break;
 										}
 										if (e.Type != null && e.Type.ToLower() == type.ToLower())
 										{
-											ete = e;
-											ii = cntct.EmailAddresses.IndexOf(ete);
+											email = e;
+											ii = cntct.EmailAddresses.IndexOf(email);
 											break;
 										}
 									}
-									if (ete == null)
+									if (email == null)
 									{
-										ete = new EmailAddress();
-										ete.Type = type;
+										email = new EmailAddress();
+										email.Type = type;
 									}
-									ete.Value = value;
+									email.Value = value;
 									if (ii >= 0)
 									{
 										cntct.EmailAddresses.RemoveAt(ii);
 									}
-									cntct.EmailAddresses.Add(ete);
+									cntct.EmailAddresses.Add(email);
 								}
 								else
 								{
-									EmailAddress ete = new EmailAddress();
-									ete.Type = type;
-									ete.Value = value;
-									cntct.EmailAddresses.Add(ete);
+									EmailAddress email = new EmailAddress();
+									email.Type = type;
+									email.Value = value;
+									cntct.EmailAddresses.Add(email);
 								}
 							}
 							else
@@ -2031,17 +2028,17 @@ namespace DaldaLio
         /// </summary>
         public string GetFieldData(Person cntct, string field, string type)
         {
-            string retCode = "";
+            string strReturn = "";
             try
             {
                 switch (field.ToLower())
                 {
                     case "etag":
-                        retCode = cntct.ETag;
+                        strReturn = cntct.ETag;
                         break;
                     case "id":
                     case "resourcename":
-                        retCode = cntct.ResourceName;
+                        strReturn = cntct.ResourceName;
                         break;
                     case "addressstreet":
                     case "addressextended":
@@ -2059,7 +2056,7 @@ namespace DaldaLio
                         {
                             break;
                         }
-                        retCode = GetAddress(cntct.Addresses, field, type);
+                        strReturn = GetAddress(cntct.Addresses, field, type);
                         break;
                     case "agerange":
                     case "ageranges":
@@ -2069,13 +2066,13 @@ namespace DaldaLio
                         }
                         if (cntct.AgeRanges.Count > 0)
                         {
-                            retCode = cntct.AgeRanges[0].AgeRange;
+                            strReturn = cntct.AgeRanges[0].AgeRange;
                         }
                         else
                         {
                             // An age-range list that is present but empty reports the unspecified
                             // value rather than an empty string.
-                            retCode = "AGE_RANGE_UNSPECIFIED";
+                            strReturn = "AGE_RANGE_UNSPECIFIED";
                         }
                         break;
                     case "body":
@@ -2086,7 +2083,7 @@ namespace DaldaLio
                         }
                         if (cntct.Biographies.Count > 0)
                         {
-                            retCode = cntct.Biographies[0].Value;
+                            strReturn = cntct.Biographies[0].Value;
                         }
                         break;
                     case "bodytype":
@@ -2096,7 +2093,7 @@ namespace DaldaLio
                         }
                         if (cntct.Biographies.Count > 0)
                         {
-                            retCode = cntct.Biographies[0].ContentType;
+                            strReturn = cntct.Biographies[0].ContentType;
                         }
                         break;
                     case "birthday":
@@ -2110,24 +2107,24 @@ namespace DaldaLio
                         Google.Apis.PeopleService.v1.Data.Date date = cntct.Birthdays[0].Date;
                         if (date == null)
                         {
-                            retCode = cntct.Birthdays[0].Text ?? "";
+                            strReturn = cntct.Birthdays[0].Text ?? "";
                             break;
                         }
                         if (date.Year == null)
                         {
                             // 2000 is a leap year, so 29 February can be shown too.
-                            retCode = new DateTime(2000, (int)date.Month, (int)date.Day).ToString("M");
+                            strReturn = new DateTime(2000, (int)date.Month, (int)date.Day).ToString("M");
                             break;
                         }
 						DateTime dt = new DateTime((int)date.Year, (int)date.Month, (int)date.Day);
-						retCode = dt.ToString();
+						strReturn = dt.ToString();
 						break;
                     case "braggingrights":
                         if (cntct.BraggingRights == null)
                         {
                             break;
                         }
-                        retCode = cntct.BraggingRights[0].Value;
+                        strReturn = cntct.BraggingRights[0].Value;
                         break;
                     case "emailaddress":
                         if (cntct.EmailAddresses == null)
@@ -2140,11 +2137,11 @@ namespace DaldaLio
                         {
                             if (e.Type == null)
                             {
-                                retCode = e.Value;
+                                strReturn = e.Value;
                             }
                             else if (e.Type.ToLower() == type.ToLower())
                             {
-                                retCode = e.Value;
+                                strReturn = e.Value;
                             }
                         }
                         break;
@@ -2160,7 +2157,7 @@ namespace DaldaLio
                                 {
                                     date = e.Date;
                                     dt = new DateTime((int)date.Year, (int)date.Month, (int)date.Day);
-                                    retCode = dt.ToString();
+                                    strReturn = dt.ToString();
                                     break;
                                 }
                             }
@@ -2171,7 +2168,7 @@ namespace DaldaLio
                         {
                             break;
                         }
-                        retCode = cntct.Genders[0].Value;
+                        strReturn = cntct.Genders[0].Value;
                         break;
                     case "improtocolformatted":
                     case "imprimary":
@@ -2181,21 +2178,21 @@ namespace DaldaLio
                         {
                             break;
                         }
-                        retCode = GetImClients(cntct.ImClients, field, type);
+                        strReturn = GetImClients(cntct.ImClients, field, type);
                         break;
                     case "interests":
                         if (cntct.Interests == null)
                         {
                             break;
                         }
-                        retCode = cntct.Interests[0].Value;
+                        strReturn = cntct.Interests[0].Value;
                         break;
                     case "locales":
                         if (cntct.Locales == null)
                         {
                             break;
                         }
-                        retCode = cntct.Locales[0].Value;
+                        strReturn = cntct.Locales[0].Value;
                         break;
                     case "domainmembership":
                         if (cntct.Memberships == null)
@@ -2208,7 +2205,7 @@ namespace DaldaLio
                             {
                                 // Reports only the first domain membership found, with a missing
                                 // flag read as "false".
-                                retCode = (m.DomainMembership.InViewerDomain == null || m.DomainMembership.InViewerDomain == false) ? "false" : "true";
+                                strReturn = (m.DomainMembership.InViewerDomain == null || m.DomainMembership.InViewerDomain == false) ? "false" : "true";
                                 break;
                             }
                         }
@@ -2222,15 +2219,15 @@ namespace DaldaLio
                         {
                             if (m.ContactGroupMembership != null)
                             {
-								if (retCode == "")
+								if (strReturn == "")
 								{
-									retCode = m.ContactGroupMembership.ContactGroupId;
+									strReturn = m.ContactGroupMembership.ContactGroupId;
 								}
 								else
 								{
 									// Group ids are joined with CRLF, one per line, in the order
 									// the memberships are listed.
-									retCode = string.Format("{0}\r\n{1}", retCode, m.ContactGroupMembership.ContactGroupId);
+									strReturn = string.Format("{0}\r\n{1}", strReturn, m.ContactGroupMembership.ContactGroupId);
 								}
 							}
                         }
@@ -2246,7 +2243,7 @@ namespace DaldaLio
                         {
                             break;
                         }
-                        retCode = GetName(cntct.Names, field, type);
+                        strReturn = GetName(cntct.Names, field, type);
                         break;
                     case "nickname":
                         if (cntct.Nicknames == null)
@@ -2257,15 +2254,15 @@ namespace DaldaLio
                         {
                             if (nn.Type == null)
                             {
-                                retCode = nn.Value;
+                                strReturn = nn.Value;
                             }
 							else if (type.ToLower() == "default")
 							{
-								retCode = nn.Value;
+								strReturn = nn.Value;
 							}
 							else if (nn.Type.ToLower() == type.ToLower())
                             {
-                                retCode = nn.Value;
+                                strReturn = nn.Value;
                             }
                         }
                         break;
@@ -2274,7 +2271,7 @@ namespace DaldaLio
                         {
                             break;
                         }
-                        retCode = cntct.Occupations[0].Value;
+                        strReturn = cntct.Occupations[0].Value;
                         break;
                     case "organizationiscurrent":
                     case "organizationdepartment":
@@ -2290,7 +2287,7 @@ namespace DaldaLio
                         {
                             break;
                         }
-                        retCode = GetOrganization(cntct.Organizations, field, type);
+                        strReturn = GetOrganization(cntct.Organizations, field, type);
                         break;
                     case "phonenumber":
                         if (cntct.PhoneNumbers == null)
@@ -2301,7 +2298,7 @@ namespace DaldaLio
                         {
                             if (pn.Type != null && pn.Type.ToLower() == type.ToLower())
                             {
-                                retCode = pn.Value;
+                                strReturn = pn.Value;
                             }
                         }
                         break;
@@ -2310,7 +2307,7 @@ namespace DaldaLio
                         {
                             break;
                         }
-                        retCode = cntct.Photos[0].Url;
+                        strReturn = cntct.Photos[0].Url;
                         break;
                     case "relation":
                         if (cntct.Relations == null)
@@ -2321,7 +2318,7 @@ namespace DaldaLio
                         {
                             if (re.Type != null && re.Type.ToLower() == type.ToLower())
                             {
-                                retCode = re.Person;
+                                strReturn = re.Person;
                             }
                         }
                         break;
@@ -2330,35 +2327,35 @@ namespace DaldaLio
                         {
                             break;
                         }
-                        retCode = cntct.RelationshipInterests[0].Value;
+                        strReturn = cntct.RelationshipInterests[0].Value;
                         break;
                     case "relationshipstatus":
                         if (cntct.RelationshipStatuses == null)
                         {
                             break;
                         }
-                        retCode = cntct.RelationshipStatuses[0].Value;
+                        strReturn = cntct.RelationshipStatuses[0].Value;
                         break;
                     case "residences":
                         if (cntct.Residences == null)
                         {
                             break;
                         }
-                        retCode = cntct.Residences[0].Value;
+                        strReturn = cntct.Residences[0].Value;
                         break;
                     case "skill":
                         if (cntct.Skills == null)
                         {
                             break;
                         }
-                        retCode = cntct.Skills[0].Value;
+                        strReturn = cntct.Skills[0].Value;
                         break;
                     case "tagline":
                         if (cntct.Taglines == null)
                         {
                             break;
                         }
-                        retCode = cntct.Taglines[0].Value;
+                        strReturn = cntct.Taglines[0].Value;
                         break;
                     case "url":
                         if (cntct.Urls == null)
@@ -2369,7 +2366,7 @@ namespace DaldaLio
                         {
                             if (url.Type != null && url.Type.ToLower() == type.ToLower())
                             {
-                                retCode = url.Value;
+                                strReturn = url.Value;
                             }
                         }
                         break;
@@ -2384,23 +2381,23 @@ namespace DaldaLio
                             // to case, and the last match wins.
                             if (ud.Key.ToLower() == type.ToLower())
                             {
-                                retCode = ud.Value;
+                                strReturn = ud.Value;
                             }
                         }
                         break;
                     default:
 						lastError.SetError("Invalid field name specified", GMErrors.INVALID_PARAM, field);
-						retCode = "";
+						strReturn = "";
                         break;
                 }
             }
             catch (Exception ex)
             {
 				lastError.SetError("Exception setting field data", GMErrors.GENERAL_ERROR, ex.Message);
-				retCode = "!!ERROR!!";
+				strReturn = "!!ERROR!!";
 			}
 
-            return retCode;
+            return strReturn;
         }
     }
 }
