@@ -79,13 +79,13 @@ namespace DaldaLio
             return recordList;
         }
 
-        public int GetCount(FileList calendar)
+        public int GetCount(FileList folder)
         {
             int count = -1;
             return count;
         }
 
-        public string GetFolderProperty(FileList calendar, string propName)
+        public string GetFolderProperty(FileList folder, string propName)
         {
             string retVal = "";
             return retVal;
@@ -147,7 +147,7 @@ namespace DaldaLio
             return m_currentFolder;
         }
 
-        public Google.Apis.Drive.v3.Data.File OpenRecord(string eventID)
+        public Google.Apis.Drive.v3.Data.File OpenRecord(string recordID)
         {
             Google.Apis.Drive.v3.Data.File record = null;
             return record;
@@ -191,9 +191,9 @@ namespace DaldaLio
         /// </summary>
         public string SaveRecord(Google.Apis.Drive.v3.Data.File file, string parentID, string optParams, bool newRecord)
         {
-            string currEventid = "!!ERROR!!";
+            string retVal = "!!ERROR!!";
 
-            return currEventid;
+            return retVal;
         }
 
         public bool SetFieldData(Google.Apis.Drive.v3.Data.File file, string field, string value)
