@@ -153,7 +153,7 @@ namespace DaldaLio {
             catch (Exception e) {
                 // -400 is the code used throughout this class for any exception caught at this
                 // level.
-                lastError.SetError("Exception: " + e.Message, -400, "Authorize");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "Authorize");
                 return false;
             }
 
@@ -183,7 +183,7 @@ namespace DaldaLio {
                 }
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "Disconnect");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "Disconnect");
                 return false;
             }
 
@@ -207,7 +207,7 @@ namespace DaldaLio {
                     lastError.SetError(authHandler.lastError);
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "SaveSession");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "SaveSession");
                 strRet = "!!ERROR!!";
             }
 
@@ -240,7 +240,7 @@ namespace DaldaLio {
                     lastError.SetError(authHandler.lastError);
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "LoadSession");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "LoadSession");
                 bRet = false;
             }
 
@@ -273,7 +273,7 @@ namespace DaldaLio {
                 m_intAcctIdx = 0;
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "GetFirstAccount");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "GetFirstAccount");
                 strRet = "!!ERROR!!";
             }
 
@@ -298,7 +298,7 @@ namespace DaldaLio {
                 strRet = m_objCurrentAccount.Id;
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "GetNextAccount");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "GetNextAccount");
                 strRet = "!!ERROR!!";
             }
 
@@ -321,7 +321,7 @@ namespace DaldaLio {
                 m_objCurrentAccount = service.Users.Get(acctId).Execute();
                 bRet = true;
             } catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "OpenAccount");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "OpenAccount");
                 bRet = false;
             }
 
@@ -384,7 +384,7 @@ namespace DaldaLio {
                         break;
                 }
             } catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "GetFirstFolder");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "GetFirstFolder");
                 strRet = "!!ERROR!!";
             }
 
@@ -468,7 +468,7 @@ namespace DaldaLio {
                         break;
                 }
             } catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "GetNextFolder");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "GetNextFolder");
                 strRet = "!!ERROR!!";
             }
 
@@ -533,14 +533,14 @@ namespace DaldaLio {
                 }
 
                 if (bFolderFound == false)
-                    lastError.SetError("Invalid folder ID or type specified.", -16003, "OpenFolder");
+                    lastError.SetError("Invalid folder ID or type specified.", GMErrors.FOLDER_NOT_EXIST, "OpenFolder");
                 else {
                     m_objCurrentFolder = folder;
                     bRet = true;
                 }
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "OpenFolder");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "OpenFolder");
                 bRet = false;
             }
 
@@ -596,7 +596,7 @@ namespace DaldaLio {
                         break;
                 }
             } catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "GetRecordCount");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "GetRecordCount");
                 iRecCount = -1;
             }
 
@@ -661,7 +661,7 @@ namespace DaldaLio {
                         break;
                 }
             } catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "GetFolderProperty");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "GetFolderProperty");
                 strRet = "!!ERROR!!";
             }
 
@@ -710,7 +710,7 @@ namespace DaldaLio {
                 
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "ClearDeletedRecords");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "ClearDeletedRecords");
                 bRet = false;
             }
 
@@ -783,7 +783,7 @@ namespace DaldaLio {
                         break;
                 }
             } catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "NewFolder");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "NewFolder");
                 bRet = false;
             }
 
@@ -908,7 +908,7 @@ namespace DaldaLio {
                 if (strRet != "!!ERROR!!")
                     m_bNewRecord = false;
             } catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "GetFirstRecord");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "GetFirstRecord");
                 strRet = "!!ERROR!!";
             }
 
@@ -1160,7 +1160,7 @@ namespace DaldaLio {
                 }
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "GetNextRecord");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "GetNextRecord");
                 strRet = "!!ERROR!!";
             }
 
@@ -1219,14 +1219,14 @@ namespace DaldaLio {
                 }
 
                 if (bRecordFound == false)
-                    lastError.SetError("Invalid record ID or type specified.", -16003, "OpenFolder");
+                    lastError.SetError("Invalid record ID or type specified.", GMErrors.RecordIDNotInFolder, "OpenFolder");
                 else {
                     m_objCurrentRecord = record;
                     bRet = true;
                 }
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "OpenRecord");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "OpenRecord");
                 bRet = false;
             }
 
@@ -1318,7 +1318,7 @@ namespace DaldaLio {
                 }
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "NewRecord");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "NewRecord");
                 bRet = false;
             }
 
@@ -1362,12 +1362,12 @@ namespace DaldaLio {
                     if (bRecordFound) bRet = driveHandler.DeleteRecord(recordId, permanent);
                 }
                 if (bRecordFound == false)
-                    lastError.SetError("Invalid record ID specified.", -16003, "DeleteRecord");
+                    lastError.SetError("Invalid record ID specified.", GMErrors.RecordIDNotInFolder, "DeleteRecord");
                 else if (!bRet)
                     lastError.SetError("The record could not be deleted.", -16003, "DeleteRecord");
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "DeleteRecord");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "DeleteRecord");
                 bRet = false;
             }
 
@@ -1454,7 +1454,7 @@ namespace DaldaLio {
                     m_bNewRecord = false;
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "SaveRecord");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "SaveRecord");
                 strRet = "!!ERROR!!";
             }
 
@@ -1513,7 +1513,7 @@ namespace DaldaLio {
                 }
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "SetFieldValue");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "SetFieldValue");
                 bRet = false;
             }
 
@@ -1568,7 +1568,7 @@ namespace DaldaLio {
                 }
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "GetFieldValue");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "GetFieldValue");
                 strRet = "!!ERROR!!";
             }
 
@@ -1733,7 +1733,7 @@ namespace DaldaLio {
                 }
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "FilterByField");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "FilterByField");
                 bRet = false;
             }
 
@@ -1786,7 +1786,7 @@ namespace DaldaLio {
                 }
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "FilterByLastModified");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "FilterByLastModified");
                 bRet = false;
             }
 
@@ -1985,7 +1985,7 @@ namespace DaldaLio {
                 }
             }
             catch (Exception e) {
-                lastError.SetError("Exception getting the attachment count", -400, e.Message);
+                lastError.SetError("Exception getting the attachment count", GMErrors.General, e.Message);
                 bRet = false;
             }
             return bRet;
@@ -2014,7 +2014,7 @@ namespace DaldaLio {
                 }
             }
             catch (Exception e) {
-                lastError.SetError("Exception getting the attachment count", -400, e.Message);
+                lastError.SetError("Exception getting the attachment count", GMErrors.General, e.Message);
                 bRet = false;
             }
             return bRet;
@@ -2036,7 +2036,7 @@ namespace DaldaLio {
                     lastError.SetError("No mail record currently opened.", -16007, "");
                 }
             } catch (Exception e) {
-                lastError.SetError("Exception getting the attachment count", -400, e.Message);
+                lastError.SetError("Exception getting the attachment count", GMErrors.General, e.Message);
                 iCount = -1;
             }
             return iCount;
@@ -2055,7 +2055,7 @@ namespace DaldaLio {
                 }
             }
             catch (Exception e) {
-                lastError.SetError("Exception getting the attachment name", -400, e.Message);
+                lastError.SetError("Exception getting the attachment name", GMErrors.General, e.Message);
                 strRet = "!!ERROR!!";
             }
             return strRet;
@@ -2074,7 +2074,7 @@ namespace DaldaLio {
                 }
             }
             catch (Exception e) {
-                lastError.SetError("Exception getting the attachment content ID", -400, e.Message);
+                lastError.SetError("Exception getting the attachment content ID", GMErrors.General, e.Message);
                 strRet = "!!ERROR!!";
             }
             return strRet;
@@ -2097,7 +2097,7 @@ namespace DaldaLio {
                 }
             }
             catch (Exception e) {
-                lastError.SetError("Exception saving the attachment to container data", -400, e.Message);
+                lastError.SetError("Exception saving the attachment to container data", GMErrors.General, e.Message);
                 container = null;
             }
             return container;
@@ -2119,7 +2119,7 @@ namespace DaldaLio {
                 }
             }
             catch (Exception e) {
-                lastError.SetError("Exception saving the attachment to container data", -400, e.Message);
+                lastError.SetError("Exception saving the attachment to container data", GMErrors.General, e.Message);
                 bRet = false;
             }
             return bRet;
@@ -2206,7 +2206,7 @@ namespace DaldaLio {
                 bRet = true;
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "SendMail");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "SendMail");
                 bRet = false;
             }
             return bRet;
@@ -2269,7 +2269,7 @@ namespace DaldaLio {
                 strRet = response.Id;
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "CreateEvent");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "CreateEvent");
                 strRet = "!!ERROR!!";
             }
             return strRet;
@@ -2325,7 +2325,7 @@ namespace DaldaLio {
                 strRet = response.ResourceName;
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "CreateContact");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "CreateContact");
                 strRet = "!!ERROR!!";
             }
             return strRet;
@@ -2365,7 +2365,7 @@ namespace DaldaLio {
                 strRet = response.Id;
             }
             catch (Exception e) {
-                lastError.SetError("Exception: " + e.Message, -400, "CreateTask");
+                lastError.SetError("Exception: " + e.Message, GMErrors.General, "CreateTask");
                 strRet = "!!ERROR!!";
             }
             return strRet;

@@ -352,14 +352,14 @@ namespace DaldaLio
                     return true;
                 }
 
-                lastError.SetError("Error disconnecting the session", -400, t.Status.ToString());
+                lastError.SetError("Error disconnecting the session", GMErrors.General, t.Status.ToString());
                 return false;
             }
             catch(Exception e)
             {
                 // Assumes the exception wraps an inner one, as AggregateException from Result
                 // does.
-                lastError.SetError("Error disconnecting the session", -400, e.InnerException.Message);
+                lastError.SetError("Error disconnecting the session", GMErrors.General, e.InnerException.Message);
                 return false;
             }
         }

@@ -376,7 +376,7 @@ namespace DaldaLio
                 }
                 default:
                     {
-                    lastError.SetError("Invalid property name specified.", -16014, propName);
+                    lastError.SetError("Invalid property name specified.", GMErrors.InvalidFieldName, propName);
                     result = "!!ERROR!!";
                     break;
                 }
@@ -431,7 +431,7 @@ namespace DaldaLio
                 {
                     // An unknown calendar returns "" rather than "!!ERROR!!", so callers can tell
                     // it apart from a bad property name only through lastError.
-                    lastError.SetError("Calendar does not exist.", -400, "");
+                    lastError.SetError("Calendar does not exist.", GMErrors.General, "");
                     return "";
                 }
 
@@ -551,7 +551,7 @@ namespace DaldaLio
                 }
                 default:
                     {
-                    lastError.SetError("Invalid property name specified.", -16014, propName);
+                    lastError.SetError("Invalid property name specified.", GMErrors.InvalidFieldName, propName);
                     result = "!!ERROR!!";
                     break;
                 }
@@ -612,7 +612,7 @@ namespace DaldaLio
             }
             catch(Exception ex)
             {
-                lastError.SetError("Exception clearing deleted records.", -400, ex.Message);
+                lastError.SetError("Exception clearing deleted records.", GMErrors.General, ex.Message);
             }
 
             return result;
@@ -637,7 +637,7 @@ namespace DaldaLio
             }
             catch(Exception ex)
             {
-                lastError.SetError("Exception creating a new folder", -400, ex.Message);
+                lastError.SetError("Exception creating a new folder", GMErrors.General, ex.Message);
             }
             return result;
         }
@@ -656,7 +656,7 @@ namespace DaldaLio
             }
             catch(Exception ex)
             {
-                lastError.SetError("Exception creating a new folder", -400, ex.Message);
+                lastError.SetError("Exception creating a new folder", GMErrors.General, ex.Message);
             }
             return result;
         }
@@ -665,7 +665,7 @@ namespace DaldaLio
         {
             if(m_currentFolder == null)
             {
-                lastError.SetError("No current calendar in memory.", -400, "");
+                lastError.SetError("No current calendar in memory.", GMErrors.General, "");
                 return null;
             }
 
@@ -683,7 +683,7 @@ namespace DaldaLio
             {
                 if(m_currentFolder == null)
                 {
-                    lastError.SetError("No current calendar opened", -400, "");
+                    lastError.SetError("No current calendar opened", GMErrors.General, "");
                     return null;
                 }
 
@@ -693,7 +693,7 @@ namespace DaldaLio
 
                 if(openEvent == null)
                 {
-                    lastError.SetError("No event found with that record ID", -400, "");
+                    lastError.SetError("No event found with that record ID", GMErrors.General, "");
                 }
                 else
                 {
@@ -702,7 +702,7 @@ namespace DaldaLio
             }
             catch(Exception ex)
             {
-                lastError.SetError("Exception opening the record", -400, ex.Message);
+                lastError.SetError("Exception opening the record", GMErrors.General, ex.Message);
             }
             return result;
         }
@@ -720,7 +720,7 @@ namespace DaldaLio
             }
             catch(Exception ex)
             {
-                lastError.SetError("Exception creating a new record", -400, ex.Message);
+                lastError.SetError("Exception creating a new record", GMErrors.General, ex.Message);
                 return null;
             }
             return result;
@@ -757,14 +757,14 @@ namespace DaldaLio
                         catch(Exception ex)
                         {
                             if(!(ex is Google.GoogleApiException gae && gae.HttpStatusCode == System.Net.HttpStatusCode.NotFound))
-                                lastError.SetError("Exception while testing for record existence", -400, ex.Message);
+                                lastError.SetError("Exception while testing for record existence", GMErrors.General, ex.Message);
                         }
                     }
                 }
             }
             catch(Exception ex)
             {
-                lastError.SetError("Exception while testing for record existence", -400, ex.Message);
+                lastError.SetError("Exception while testing for record existence", GMErrors.General, ex.Message);
                 return false;
             }
 
@@ -817,7 +817,7 @@ namespace DaldaLio
             }
             catch(Exception ex)
             {
-                lastError.SetError("Excepiton deleting a record", -400, ex.Message);
+                lastError.SetError("Excepiton deleting a record", GMErrors.General, ex.Message);
             }
 
             return result;
@@ -892,13 +892,13 @@ namespace DaldaLio
                 }
                 else
                 {
-                    lastError.SetError("Failed to create or update event", -16003, "");
+                    lastError.SetError("Failed to create or update event", GMErrors.EventWriteFail, "");
                     result = "!!ERROR!!";
                 }
             }
             catch(Exception ex)
             {
-                lastError.SetError("Exception saving the record", -400, ex.Message);
+                lastError.SetError("Exception saving the record", GMErrors.General, ex.Message);
             }
             return result;
         }
@@ -1013,13 +1013,13 @@ namespace DaldaLio
                         }
                     case "createdraw":
                         {
-                            lastError.SetError("This field is read-only.", -16013, field);
+                            lastError.SetError("This field is read-only.", GMErrors.ReadOnlyField, field);
                             result = false;
                             break;
                         }
                     case "creator":
                         {
-                            lastError.SetError("This field is read-only.", -16013, field);
+                            lastError.SetError("This field is read-only.", GMErrors.ReadOnlyField, field);
                             result = false;
                             break;
                         }
@@ -1161,31 +1161,31 @@ namespace DaldaLio
                         }
                     case "hangoutlink":
                         {
-                            lastError.SetError("This field is read-only.", -16013, field);
+                            lastError.SetError("This field is read-only.", GMErrors.ReadOnlyField, field);
                             result = false;
                             break;
                         }
                     case "htmllink":
                         {
-                            lastError.SetError("This field is read-only.", -16013, field);
+                            lastError.SetError("This field is read-only.", GMErrors.ReadOnlyField, field);
                             result = false;
                             break;
                         }
                     case "icaluid":
                         {
-                            lastError.SetError("This field is read-only.", -16013, field);
+                            lastError.SetError("This field is read-only.", GMErrors.ReadOnlyField, field);
                             result = false;
                             break;
                         }
                     case "id":
                         {
-                            lastError.SetError("This field is read-only.", -16013, field);
+                            lastError.SetError("This field is read-only.", GMErrors.ReadOnlyField, field);
                             result = false;
                             break;
                         }
                     case "kind":
                     {
-                        lastError.SetError("This field is read-only.", -16013, field);
+                        lastError.SetError("This field is read-only.", GMErrors.ReadOnlyField, field);
                         result = false;
                         break;
                     }
@@ -1196,7 +1196,7 @@ namespace DaldaLio
                         }
                     case "locked":
                         {
-                            lastError.SetError("This field is read-only.", -16013, field);
+                            lastError.SetError("This field is read-only.", GMErrors.ReadOnlyField, field);
                             result = false;
                             break;
                         }
@@ -1370,7 +1370,7 @@ namespace DaldaLio
                     }
                     default:
                     {
-                        lastError.SetError("Invalid field name specified", -16014, field);
+                        lastError.SetError("Invalid field name specified", GMErrors.InvalidFieldName, field);
                         result = false;
                         break;
                     }
@@ -1378,7 +1378,7 @@ namespace DaldaLio
             }
             catch(Exception ex)
             {
-                lastError.SetError("Exception setting field data", -400, ex.Message);
+                lastError.SetError("Exception setting field data", GMErrors.General, ex.Message);
                 result = false;
             }
             return result;
@@ -1876,7 +1876,7 @@ namespace DaldaLio
             }
             catch(Exception ex)
             {
-                lastError.SetError("Exception getting field data", -400, ex.Message);
+                lastError.SetError("Exception getting field data", GMErrors.General, ex.Message);
                 result = "!!ERROR!!";
             }
             return result;

@@ -111,7 +111,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception clearing deleted records.", -400, ex.Message);
+                lastError.SetError("Exception clearing deleted records.", GMErrors.General, ex.Message);
             }
 
             return success;
@@ -127,7 +127,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception creating a new folder", -400, ex.Message);
+                lastError.SetError("Exception creating a new folder", GMErrors.General, ex.Message);
             }
 
             return success;
@@ -141,7 +141,7 @@ namespace DaldaLio
         {
             if (m_currentFolder == null)
             {
-                lastError.SetError("No current calendar in memory.", -400, "");
+                lastError.SetError("No current calendar in memory.", GMErrors.General, "");
                 return null;
             }
             return m_currentFolder;
@@ -166,7 +166,7 @@ namespace DaldaLio
             }
             catch (Exception ex)
             {
-                lastError.SetError("Exception creating a new record", -400, ex.Message);
+                lastError.SetError("Exception creating a new record", GMErrors.General, ex.Message);
                 return null;
             }
             return record;

@@ -82,8 +82,7 @@ namespace DaldaLio
     }
 
     /// <summary>
-    /// The codes that GMMail and GMContact pass, with the values the other modules use for the
-    /// same cases.
+    /// Named error codes shared by the modules. Some values carry more than one name.
     /// </summary>
     static class GMErrors
     {
