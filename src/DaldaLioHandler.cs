@@ -2346,8 +2346,7 @@ namespace DaldaLio {
                 }
 
                 Task tsk = new Task();
-                DateTime dt = Convert.ToDateTime(due);
-                tsk.Due = dt;
+                tsk.Due = Convert.ToDateTime(due);
                 if (subject != "") {
                     tsk.Title = subject;
                 }

@@ -362,10 +362,9 @@ namespace DaldaLio
                 newFolder.Title = folderName;
                 // Create the task list request.
                 TasklistsResource.InsertRequest request = service.Tasklists.Insert(newFolder);
-                TaskList response = request.Execute();
                 // The new list becomes the current folder, so later OpenRecord, SaveRecord and
                 // DeleteRecord calls act on it.
-                m_currentFolder = response;
+                m_currentFolder = request.Execute();
                 ret = true;
             }
             catch (System.Exception ex)
